@@ -1,0 +1,18 @@
+using System;
+
+namespace Zennorio.Core.SerialPort
+{
+    /// <summary>
+    /// The untyped event lets a caller learn that a source has data without knowing its data type.
+    /// </summary>
+    public interface ISerialPortDataSourceBase  
+    {
+        event Action<ISerialPortDataSourceBase> DataReceived;
+    }
+
+    public interface ISerialPortDataSource<TData> : ISerialPortDataSourceBase
+    {
+        event EventHandler<TData> DataReceived;
+    }
+
+}

@@ -1,0 +1,14 @@
+namespace Zennorio.Core.SerialPort
+{
+    /// <summary>
+    /// Ends each line; Any accepts every listed form.
+    /// </summary>
+    public enum LineTerminator
+    {
+        CRLF,
+        LF,
+        CR,
+        LFCR,
+        Any
+    }
+}

@@ -1,0 +1,12 @@
+using MahApps.Metro.Controls;
+
+namespace CalvoRa.Views
+{
+	public partial class OptionsWindow : MetroWindow 
+	{
+		public OptionsWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}
