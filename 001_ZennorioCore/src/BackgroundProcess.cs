@@ -274,6 +274,11 @@ namespace Zennorio.Core
 	{
 		public partial struct StartInfo
 		{
+			public StartInfo(string executablePath, string workingDirectoryPath, string arguments, string stdin, DateTime? startTime)
+				: this(executablePath, workingDirectoryPath, arguments, stdin, startTime ?? DateTime.UtcNow, true)
+			{
+			}
+
 			private StartInfo(string executablePath, string workingDirectoryPath, string arguments, string stdin, DateTime startTime, bool getFullPath)
 			{
 				if (string.IsNullOrEmpty(executablePath))

@@ -23,6 +23,6 @@ namespace Zennorio.Core
     IStoragePath ParentDirectory { get; }
 
     /// <param name="name">The name of the file or directory relative to this path.</param>
-    IStoragePath Combine(string name, bool isDirectory);
+    IStoragePath Combine(string name, bool isDirectory = false);
   }
 }

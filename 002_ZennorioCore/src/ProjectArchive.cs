@@ -401,7 +401,7 @@ namespace Zennorio.Core
 				// The directory depends only on the component name, so each name maps to one
 				// folder whatever its type. For example, name "Map" with type "Grid" gives
 				// "Map/Grid.json" when the separator is '/'.
-				return componentName + ZipPath.Sep;
+				return componentName + "/";
 			}
 
 			/// <param name="componentType">A value retrieved from a component's ComponentType property.</param>

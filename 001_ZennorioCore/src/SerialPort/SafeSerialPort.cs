@@ -37,9 +37,9 @@ namespace Zennorio.Core.SerialPort
 		{
 			// The port name is set last, just before Open(), while the port is still closed.
 			this.serialPort.BaudRate = parameters.BaudRate;
-			this.serialPort.Parity = parameters.Parity;
+			this.serialPort.Parity = (System.IO.Ports.Parity)parameters.Parity;
 			this.serialPort.DataBits = parameters.DataBits;
-			this.serialPort.StopBits = parameters.StopBits;
+			this.serialPort.StopBits = (System.IO.Ports.StopBits)parameters.StopBits;
 			this.serialPort.ReadTimeout = parameters.ReadTimeout;
 			this.serialPort.PortName = parameters.PortName;
 			this.serialPort.Open();

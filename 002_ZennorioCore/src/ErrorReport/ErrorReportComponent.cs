@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Zennorio.Core.ProjectArchive;
 using Newtonsoft.Json.Linq;
 
 namespace Zennorio.Core.ErrorReport
@@ -37,7 +36,7 @@ namespace Zennorio.Core.ErrorReport
 		{
 			// Attached paths use the archive's ZIP path comparer, so they match the same way as
 			// the paths in DataFiles.
-			attachedFiles = new Dictionary<string, ErrorReportAttachedFileType>(ArchiveHelper.ZipPathComparer);
+			attachedFiles = new Dictionary<string, ErrorReportAttachedFileType>(ProjectArchive.ArchiveHelper.ZipPathComparer);
 		}
 
 		/// <summary>
@@ -399,7 +398,7 @@ namespace Zennorio.Core.ErrorReport
 		/// </summary>
 		public KeyValuePair<string, ErrorReportAttachedFileType>[] GetAttachedFiles(bool includePending)
 		{
-			var relativePaths = new HashSet<string>(DataFiles.GetRelativePaths(true, includePending), ArchiveHelper.ZipPathComparer);
+			var relativePaths = new HashSet<string>(DataFiles.GetRelativePaths(true, includePending), ProjectArchive.ArchiveHelper.ZipPathComparer);
 			return attachedFiles.Where(pair => relativePaths.Contains(pair.Key)).ToArray();
 		}
 
@@ -426,7 +425,7 @@ namespace Zennorio.Core.ErrorReport
 				new JProperty("os", OS),
 				new JProperty("appName", AppName),
 				new JProperty("appVersion", AppVersion),
-				new JProperty("timestamp", ProjectArchive.ProjectArchive.ToUtcDateTimeSecondsString(Timestamp)),
+				new JProperty("timestamp", ProjectArchive.ToUtcDateTimeSecondsString(Timestamp)),
 				new JProperty("label", Label),
 				new JProperty("description", Description),
 				new JProperty("isCrash", IsCrash),
@@ -457,7 +456,7 @@ namespace Zennorio.Core.ErrorReport
 				(string)json["os"],
 				(string)json["appName"],
 				(string)json["appVersion"],
-				ProjectArchive.ProjectArchive.ParseUtcDateTimeSecondsString((string)json["timestamp"]),
+				ProjectArchive.ParseUtcDateTimeSecondsString((string)json["timestamp"]),
 				(string)json["label"],
 				(string)json["description"],
 				(bool)json["isCrash"]);

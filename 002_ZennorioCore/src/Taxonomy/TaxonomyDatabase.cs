@@ -308,7 +308,7 @@ namespace Zennorio.Core.Taxonomy
 				storage.CreateDirectory(directoryPath);
 			// Every .txm file under the directory, subfolders included, is removed first, so files
 			// for languages that were dropped do not remain.
-			foreach(IStoragePath entry in storage.GetEntries(directoryPath, recursive: true))
+			foreach(IStoragePath entry in storage.GetEntries(directoryPath, topDirectoryOnly: false))
 			{
 				if(entry.IsFile && string.Equals(Path.GetExtension(entry.Name), ".txm", StringComparison.OrdinalIgnoreCase))
 					storage.Delete(entry, recursive: false);

@@ -9,7 +9,7 @@ namespace Zennorio.Core.Taxonomy
 	/// </summary>
 	public class TaxonomyError
 	{
-		public TaxonomyError(string shortDescription, int? recordNumber, int? columnNumber, bool isWarning)
+		public TaxonomyError(string shortDescription, int? recordNumber = null, int? columnNumber = null, bool isWarning = false)
 		{
 			if (shortDescription == null)
 				throw new ArgumentNullException(nameof(shortDescription));

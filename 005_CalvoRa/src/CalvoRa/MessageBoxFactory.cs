@@ -55,8 +55,8 @@ namespace CalvoRa
 				string maxWindSpeedText = string.Format(Translation.Current.NumberCulture, "{0:0.#} km/h", lowWindPressureEx.MaxWindSpeedInKmh);
 				await ShowMessageBoxAsync(
 					MessageBoxImage.Exclamation,
-					Translation.Current.Get(nameof(Translation.BusyView), nameof(Translation.BusyView.LowWindPressureMessageBox_Title), null, true),
-					string.Format(Translation.Current.Get(nameof(Translation.BusyView), nameof(Translation.BusyView.LowWindPressureMessageBox_Text), null, true), maxWindSpeedText));
+					Translation.Current.Get("BusyView", "LowWindPressureMessageBox_Title", null, true),
+					string.Format(Translation.Current.Get("BusyView", "LowWindPressureMessageBox_Text", null, true), maxWindSpeedText));
 				return;
 			}
 
@@ -68,10 +68,10 @@ namespace CalvoRa
 		{
 			return ShowMessageBoxAsync(
 				MessageBoxImage.Hand,
-				Translation.Current.Get(nameof(Translation.ErrorReportWindow), nameof(Translation.ErrorReportWindow.SendFailureMessageBox_Title), null, true),
+				Translation.Current.Get("ErrorReportWindow", "SendFailureMessageBox_Title", null, true),
 				SafeString.InvariantFormat(
 					Translation.Current.Get(
-						nameof(Translation.ErrorReportWindow), nameof(Translation.ErrorReportWindow.SendFailureMessageBox_Text), null, true),
+						"ErrorReportWindow", "SendFailureMessageBox_Text", null, true),
 						 new object[] { ContactEmail }));
 		}
 
@@ -91,7 +91,7 @@ namespace CalvoRa
 		/// </summary>
 		public static Task ShowInvalidEmailOrPasswordAsync(string exceptionMessage)
 		{
-			string text = Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.LoginFailedMessageBox_Text), null, true);
+			string text = Translation.Current.Get("MainWindow", "LoginFailedMessageBox_Text", null, true);
 			if (!string.IsNullOrEmpty(exceptionMessage))
 			{
 				text += Environment.NewLine + Environment.NewLine + exceptionMessage;
@@ -99,7 +99,7 @@ namespace CalvoRa
 
 			return ShowMessageBoxAsync(
 				MessageBoxImage.Exclamation,
-				Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.LoginFailedMessageBox_Title), null, true),
+				Translation.Current.Get("MainWindow", "LoginFailedMessageBox_Title", null, true),
 				text);
 		}
 
@@ -107,15 +107,15 @@ namespace CalvoRa
 		{
 			return ShowMessageBoxAsync(
 				MessageBoxImage.Exclamation,
-				Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.NoDataFoundMessageBox_Title), null, true),
-				Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.NoDataFoundMessageBox_Text), null, true));
+				Translation.Current.Get("MainWindow", "NoDataFoundMessageBox_Title", null, true),
+				Translation.Current.Get("MainWindow", "NoDataFoundMessageBox_Text", null, true));
 		}
 
 		public static Task ShowErrorMessageAsync(string errorMessage)
 		{
 			return ShowMessageBoxAsync(
 				MessageBoxImage.Hand,
-				Translation.Current.Get(nameof(Translation.Common), nameof(Translation.Common.Error), null, true),
+				Translation.Current.Get("Common", "Error", null, true),
 				errorMessage);
 		}
 
@@ -128,8 +128,8 @@ namespace CalvoRa
 			return UI.InvokeAsync(() =>
 			{
 				var result = MessageBox.Show(
-					Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.SaveChangesMessageBox_Text), null, true),
-					Translation.Current.Get(nameof(Translation.MainWindow), nameof(Translation.MainWindow.SaveChangesMessageBox_Title), null, true),
+					Translation.Current.Get("MainWindow", "SaveChangesMessageBox_Text", null, true),
+					Translation.Current.Get("MainWindow", "SaveChangesMessageBox_Title", null, true),
 					MessageBoxButton.YesNoCancel,
 					MessageBoxImage.Question);
 
@@ -170,11 +170,11 @@ namespace CalvoRa
 				lossPercent = Math.Min(100, Math.Max(0, (int)Math.Round(100.0 * entryStats.TotalGapDuration.TotalHours / entryStats.TotalMeasurementDuration.TotalHours)));
 			}
 
-			string title = Translation.Current.Get(nameof(Translation.InputView), nameof(Translation.InputView.FileCorrupt_DamagedFile), null, true);
-			string durationTitle = Translation.Current.Get(nameof(Translation.ResultsView), nameof(Translation.ResultsView.CombinedDataMeasurementDurationLabel), null, true);
+			string title = Translation.Current.Get("InputView", "FileCorrupt_DamagedFile", null, true);
+			string durationTitle = Translation.Current.Get("ResultsView", "CombinedDataMeasurementDurationLabel", null, true);
 			string duration = ToReadableDuration(entryStats.TotalMeasurementDuration);
-			string ngapsTitle = Translation.Current.Get(nameof(Translation.InputView), nameof(Translation.InputView.FileCorrupt_NumGaps), null, true);
-			string totalGapsTitle = Translation.Current.Get(nameof(Translation.InputView), nameof(Translation.InputView.FileCorrupt_TotalLoss), null, true);
+			string ngapsTitle = Translation.Current.Get("InputView", "FileCorrupt_NumGaps", null, true);
+			string totalGapsTitle = Translation.Current.Get("InputView", "FileCorrupt_TotalLoss", null, true);
 			string totalGaps = ToReadableDuration(entryStats.TotalGapDuration);
 
 			string text = $"{title}: \"{pakFileName}\"\n\n{durationTitle}: {duration}\n{ngapsTitle}: {entryStats.NumGaps}\n{totalGapsTitle}: {totalGaps} ({lossPercent}%)";
