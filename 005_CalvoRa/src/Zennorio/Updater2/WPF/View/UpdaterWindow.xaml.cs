@@ -1,6 +1,4 @@
 using Zennorio.Updater2;
-using Zennorio.Updater2.Json;
-using Zennorio.Updater2.Tls;
 using Zennorio.Utils;
 using Zennorio.WPF.Utils;
 using System;
@@ -23,6 +21,25 @@ namespace Zennorio.Updater2.WPF.View
 {
     public partial class UpdaterWindow : Window
     {
+        private IUpdaterIntegration app;
+        private Changelog changelog;
+        private Version currentAppVersion;
+        private LatestAppInstaller latestInstaller;
+        private string downloadDirectoryPath;
+        private Window clampToScreenOf;
+        private string appDataDirPath;
+        private UpdaterWindowState state;
+        private ProgressTimer progressTimer;
+        private CancellationTokenSource cts;
+        private DownloadUpdateView downloadControl;
+        private Stopwatch downloadStopwatch;
+
+        [System.Runtime.InteropServices.DllImport("user32")]
+        private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, string lpszClass, string lpszWindow);
+
+        [System.Runtime.InteropServices.DllImport("user32")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId);
+
         /// <param name="_app">A correctly implemented UpdaterApp.</param>
         /// <exception cref="ArgumentNullException"/>
         public static UpdateResult ShowUpdateDownloader(LatestAppInstaller latestInstaller, string downloadDirectoryPath, IUpdaterIntegration _app, 
