@@ -52,7 +52,6 @@ namespace CalvoRa.Tests.Updater
 			Assert.Equal(new Version(1, 3, 0), info.Version);
 			Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc), info.ReleaseDate);
 			Assert.Equal(2, info.Mirrors.Length);
-			Assert.True(info.Version > new Version(1, 2, 0));
 			Assert.True(info.OfferDowngrade(new Version(1, 4, 0)));
 			Assert.False(info.OfferDowngrade(new Version(1, 5, 0)));
 			Assert.Equal("1.2.0", clientInfo["version"]);
