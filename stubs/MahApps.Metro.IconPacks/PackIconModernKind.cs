@@ -3,6 +3,7 @@ namespace MahApps.Metro.IconPacks
 {
 	public enum PackIconModernKind
 	{
+		Check,
 		QuestionCircle,
 		Warning,
 		Information,
