@@ -1,5 +1,6 @@
 // Stand-in for NmeaParser.Nmea.Gps.Gprmc of the NmeaParser library: the GPS
-// "Recommended Minimum" (RMC) sentence, read for its latitude and longitude.
+// "Recommended Minimum" (RMC) sentence, read for its latitude and longitude (a sentence
+// without a position does not parse).
 namespace NmeaParser.Nmea.Gps
 {
 	public class Gprmc : NmeaMessage
@@ -15,10 +16,10 @@ namespace NmeaParser.Nmea.Gps
 			Longitude = ParseCoordinate(parts[4], parts[5], "E", "W");
 		}
 
-		/// <summary>Signed degrees, north positive; NaN when the field is empty.</summary>
+		/// <summary>Signed degrees, north positive.</summary>
 		public double Latitude { get; }
 
-		/// <summary>Signed degrees, east positive; NaN when the field is empty.</summary>
+		/// <summary>Signed degrees, east positive.</summary>
 		public double Longitude { get; }
 	}
 }

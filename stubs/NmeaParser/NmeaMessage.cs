@@ -64,13 +64,13 @@ namespace NmeaParser.Nmea
 		}
 
 		/// <summary>
-		/// Converts "ddmm.mmmm" (or "dddmm.mmmm") and a hemisphere letter to signed degrees;
-		/// empty fields give NaN.
+		/// Converts "ddmm.mmmm" (or "dddmm.mmmm") and a hemisphere letter to signed degrees.
+		/// Empty fields (a receiver without a fix) throw, like any other unreadable field.
 		/// </summary>
 		internal static double ParseCoordinate(string value, string hemisphere, string positive, string negative)
 		{
-			if (string.IsNullOrEmpty(value) && string.IsNullOrEmpty(hemisphere))
-				return double.NaN;
+			if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(hemisphere))
+				throw new FormatException("The NMEA sentence holds no position.");
 
 			if (!double.TryParse(value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double raw))
 				throw new FormatException($"Invalid NMEA coordinate: \"{value}\"");

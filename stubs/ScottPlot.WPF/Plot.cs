@@ -305,9 +305,12 @@ namespace ScottPlot
 			}
 			decimals = Math.Max(0, (int)-Math.Floor(Math.Log10(spacing)));
 
+			// Counted by index, so a spacing below the precision of min cannot loop forever.
 			var ticks = new List<double>();
-			for (double tick = Math.Ceiling(min / spacing) * spacing; tick <= max; tick += spacing)
-				ticks.Add(Math.Round(tick, Math.Min(15, decimals + 1)));
+			double firstIndex = Math.Ceiling(min / spacing);
+			double lastIndex = Math.Floor(max / spacing);
+			for (double i = firstIndex; i <= lastIndex && ticks.Count <= maxCount; i++)
+				ticks.Add(Math.Round(i * spacing, Math.Min(15, decimals + 1)));
 			return ticks;
 		}
 
