@@ -10,7 +10,7 @@ namespace CalvoRa.Model.Common
   /// </summary>
   public static class ModelResultAnalyzer
   {
-    public static bool IsLowCorrelationCoefficient(double correlationCoefficient)
+    public static bool IsLowCorrelationCoefficient(this double correlationCoefficient)
     {
       // NaN, infinite or negative coefficients throw instead of counting as low. 0.0 is accepted
       // and reported as low.
@@ -40,7 +40,7 @@ namespace CalvoRa.Model.Common
     /// The test compares the maximum wind speed with 25 km/h. The out value is that speed converted
     /// back to a pressure.
     /// </summary>
-    public static bool HasLowMaxWindPressure(ModelResult modelResult, out double maxWindPressureInPa)
+    public static bool HasLowMaxWindPressure(this ModelResult modelResult, out double maxWindPressureInPa)
     {
       double maxWindSpeedInKmh = GetMaxWindSpeedInKmh(modelResult);
       if (Double.IsNaN(maxWindSpeedInKmh))
@@ -54,7 +54,7 @@ namespace CalvoRa.Model.Common
       return maxWindSpeedInKmh < 25.0;
     }
 
-    public static bool HasLowAvgWindSpeed(ModelResult modelResult, out double averageWindSpeedInKmh)
+    public static bool HasLowAvgWindSpeed(this ModelResult modelResult, out double averageWindSpeedInKmh)
     {
       // Wind pressure is averaged first, and only the mean is converted to a speed.
       double averageWindPressureInPa = GetAverageWindPressureInPa(modelResult);
@@ -69,7 +69,7 @@ namespace CalvoRa.Model.Common
       return averageWindSpeedInKmh < 12.5;
     }
 
-    public static bool HasWindSpeedNearLowerLimit(ModelResult modelResult)
+    public static bool HasWindSpeedNearLowerLimit(this ModelResult modelResult)
     {
       double maxWindSpeedInKmh = GetMaxWindSpeedInKmh(modelResult);
       if (Double.IsNaN(maxWindSpeedInKmh))
@@ -80,7 +80,7 @@ namespace CalvoRa.Model.Common
       return has;
     }
 
-    public static bool HasTooShortMergedDuration(ModelResult modelResult)
+    public static bool HasTooShortMergedDuration(this ModelResult modelResult)
     {
       if (modelResult == null)
         return false;
@@ -115,7 +115,7 @@ namespace CalvoRa.Model.Common
     /// Throws on null. AllDataPoints is never empty after construction, so Max has values to work
     /// on.
     /// </summary>
-    public static double GetMaxWindSpeedInKmh(ModelResult modelResult)
+    public static double GetMaxWindSpeedInKmh(this ModelResult modelResult)
     {
       if (modelResult == null)
         throw new ArgumentNullException(nameof(modelResult));

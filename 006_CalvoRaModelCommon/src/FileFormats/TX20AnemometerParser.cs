@@ -1,6 +1,4 @@
-using CalvoRa.Model.Common.FileFormats.Mtf;
 using Zennorio.Core;
-using Mechanical3.NET45;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

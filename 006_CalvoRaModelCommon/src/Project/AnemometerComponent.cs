@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Zennorio.Core;
-using Zennorio.DDAR.PakFile;
+using static Zennorio.DDAR.PakFile;
 using Newtonsoft.Json.Linq;
 using CalvoRa.Model.Common.FileFormats;
 using System.Threading;
@@ -66,7 +66,7 @@ namespace CalvoRa.Model.Common.Project
 
         private TimeSpan utcOffset = TimeSpan.Zero;
 
-        public string ExtractedRawFilesDirPath => base.ExtractedRawFilesDirPath;
+        public new string ExtractedRawFilesDirPath => base.ExtractedRawFilesDirPath;
 
         public string RawFileFormat => rawFileFormat;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using CalvoRa.Model.Common.FileFormats;
-using CalvoRa.Model.Common.FileFormats.InclinometerElastometerPak;
+using static CalvoRa.Model.Common.FileFormats.InclinometerElastometerPak;
 using Zennorio.Core;
 using Newtonsoft.Json.Linq;
 

@@ -3,11 +3,11 @@ using System.Globalization;
 using System.IO;
 using Zennorio.Core;
 using Zennorio.DDAR.DataTypes;
-using Zennorio.DDAR.PakFile;
+using static Zennorio.DDAR.PakFile;
 using Newtonsoft.Json.Linq;
 using CalvoRa.Model.Common.FileFormats;
 using System.Threading;
-using CalvoRa.Model.Common.FileFormats.DdarParser;
+using static CalvoRa.Model.Common.FileFormats.DdarParser;
 
 namespace CalvoRa.Model.Common.Project
 {

@@ -7,7 +7,6 @@ using System.Threading;
 using CalvoRa.Model.Common.FileFormats;
 using Zennorio.Core;
 using Zennorio.DDAR;
-using Zennorio.DDAR.FileTypes;
 using Mechanical3.Core;
 using Mechanical3.DataStores;
 using Mechanical3.IO.FileSystems;

@@ -177,7 +177,7 @@ namespace CalvoRa.Model.Common.Project
             var fastZip = new FastZip();
             fastZip.CompressionLevel = Deflater.CompressionLevel.DEFAULT_COMPRESSION;
             fastZip.CreateEmptyDirectories = false;
-            fastZip.CreateZip(dirHashZipPath, ExtractedRawFilesDirPath, true, null, null);
+            fastZip.CreateZip(dirHashZipPath, ExtractedRawFilesDirPath, true, (string)null, (string)null);
 
             return dirHashZipPath;
         }

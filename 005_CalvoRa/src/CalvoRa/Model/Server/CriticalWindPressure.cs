@@ -1,6 +1,6 @@
 namespace CalvoRa.Model.Server
 {
-    using Algorithm;
+    using static CalvoRa.Model.Server.Algorithm;
     using CalvoRa.Model.Common;
     using Mechanical3.Core;
     using System;

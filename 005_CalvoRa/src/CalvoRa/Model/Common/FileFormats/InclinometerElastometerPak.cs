@@ -1,5 +1,5 @@
 using Zennorio.DDAR.DataTypes;
-using Zennorio.DDAR.DataTypes.GenericFrame.Payload;
+using static Zennorio.DDAR.DataTypes.GenericFrame.Payload;
 using System;
 using System.Collections.Generic;
 using System.Threading;
