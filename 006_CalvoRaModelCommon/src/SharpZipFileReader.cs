@@ -1,7 +1,6 @@
 using ICSharpCode.SharpZipLib.Zip;
 using Mechanical3.Core;
 using Mechanical3.IO.FileSystems;
-using Mechanical3.IO.FileSystems.MemoryFileSystem;
 using System;
 using System.IO;
 using System.IO.Compression;

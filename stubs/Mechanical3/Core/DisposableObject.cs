@@ -5,40 +5,40 @@ using System.Threading;
 namespace Mechanical3.Core
 {
     /// <summary>
-    /// Dispose pattern base: <see cref="OnDispose"/> runs once, from <see cref="Dispose"/> or from the finalizer.
+    /// Dispose pattern base: <see cref="OnDispose"/> runs once, from <see cref="Dispose"/> (and may still use the object).
     /// </summary>
     public abstract class DisposableObject : IDisposable
     {
-        private int disposed;
-
-        ~DisposableObject()
-        {
-            if (Interlocked.Exchange(ref disposed, 1) == 0)
-                OnDispose(false);
-        }
+        private int state; // 0: alive, 1: disposing, 2: disposed
 
         public void Dispose()
         {
-            if (Interlocked.Exchange(ref disposed, 1) == 0)
+            if (Interlocked.CompareExchange(ref state, 1, 0) == 0)
             {
-                OnDispose(true);
-                GC.SuppressFinalize(this);
+                try
+                {
+                    OnDispose(true);
+                }
+                finally
+                {
+                    Volatile.Write(ref state, 2);
+                }
             }
         }
 
         /// <summary>
-        /// Releases resources; <paramref name="disposing"/> is false when called from the finalizer.
+        /// Releases resources; <paramref name="disposing"/> is true (there is no finalizer).
         /// </summary>
         protected virtual void OnDispose(bool disposing)
         {
         }
 
         /// <summary>
-        /// Throws <see cref="ObjectDisposedException"/> once the object is disposed.
+        /// Throws <see cref="ObjectDisposedException"/> once <see cref="OnDispose"/> has finished.
         /// </summary>
         public void ThrowIfDisposed()
         {
-            if (Volatile.Read(ref disposed) != 0)
+            if (Volatile.Read(ref state) == 2)
                 throw new ObjectDisposedException(GetType().FullName);
         }
     }

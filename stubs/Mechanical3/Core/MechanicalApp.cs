@@ -47,22 +47,9 @@ namespace Mechanical3.Core
             }
         }
 
-        public static bool IsInitialized
+        internal static bool IsInitialized
         {
             get { lock (SyncLock) return eventQueue != null; }
-        }
-
-        public static IUIThreadHandler UIThreadHandler
-        {
-            get
-            {
-                lock (SyncLock)
-                {
-                    if (uiThreadHandler == null)
-                        throw new InvalidOperationException("Not initialized!").StoreFileLine();
-                    return uiThreadHandler;
-                }
-            }
         }
 
         internal static IUIThreadHandler UIThreadHandlerOrNull

@@ -30,31 +30,34 @@ namespace Mechanical3.MVVM
         }
 
         /// <summary>
-        /// A <see cref="PropertyChangedBase"/> with the dispose pattern: <see cref="OnDispose"/> runs once.
+        /// A <see cref="PropertyChangedBase"/> with the dispose pattern: <see cref="OnDispose"/> runs once (and may still use the object).
         /// </summary>
         public abstract class Disposable : PropertyChangedBase, IDisposable
         {
-            private int disposed;
+            private int state; // 0: alive, 1: disposing, 2: disposed
 
-            ~Disposable()
-            {
-                if (Interlocked.Exchange(ref disposed, 1) == 0)
-                    OnDispose(false);
-            }
-
-            public bool IsDisposed => Volatile.Read(ref disposed) != 0;
+            /// <summary>
+            /// True once <see cref="OnDispose"/> has finished.
+            /// </summary>
+            public bool IsDisposed => Volatile.Read(ref state) == 2;
 
             public void Dispose()
             {
-                if (Interlocked.Exchange(ref disposed, 1) == 0)
+                if (Interlocked.CompareExchange(ref state, 1, 0) == 0)
                 {
-                    OnDispose(true);
-                    GC.SuppressFinalize(this);
+                    try
+                    {
+                        OnDispose(true);
+                    }
+                    finally
+                    {
+                        Volatile.Write(ref state, 2);
+                    }
                 }
             }
 
             /// <summary>
-            /// Releases resources; <paramref name="disposing"/> is false when called from the finalizer.
+            /// Releases resources; <paramref name="disposing"/> is true (there is no finalizer).
             /// </summary>
             protected virtual void OnDispose(bool disposing)
             {
