@@ -8,6 +8,7 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Zennorio.Core;
 using Zennorio.Core.ErrorReport;
+using Zennorio.Utils;
 
 namespace Zennorio.ErrorReport
 {
@@ -25,10 +26,12 @@ namespace Zennorio.ErrorReport
 		private readonly Version appVersion;
 		private readonly string platform;
 		private readonly bool isCrash;
+		private readonly string deviceId;
+		private readonly string os;
 		private readonly DateTime timestamp = DateTime.UtcNow;
 		private readonly List<KeyValuePair<string, byte[]>> files = new List<KeyValuePair<string, byte[]>>();
 
-		/// <param name="appDataDirPath">May be null; only recorded in the info.</param>
+		/// <param name="appDataDirPath">May be null; where the device id is kept if the system has none (<see cref="ZennorioUtils.TryGetSystemUUID"/>).</param>
 		public ErrorReportBuilder(string appName, Version appVersion, string platform, string appDataDirPath, bool isCrash)
 		{
 			if (string.IsNullOrWhiteSpace(appName))
@@ -38,7 +41,9 @@ namespace Zennorio.ErrorReport
 			this.appVersion = appVersion ?? throw new ArgumentNullException(nameof(appVersion));
 			this.platform = string.IsNullOrWhiteSpace(platform) ? "Unknown" : platform;
 			this.isCrash = isCrash;
-			Info = new InfoBuilder(this, appDataDirPath);
+			deviceId = ZennorioUtils.TryGetSystemUUID(appDataDirPath) ?? "Unknown";
+			os = ZennorioUtils.TryGetOSFriendlyVersion() ?? RuntimeInformation.OSDescription;
+			Info = new InfoBuilder(this);
 		}
 
 		public InfoBuilder Info { get; }
@@ -144,8 +149,8 @@ namespace Zennorio.ErrorReport
 				{
 					var exception = Info.Exception;
 					var label = exception == null ? "Error report" : exception.GetType().Name + ": " + exception.Message;
-					project.Report.SetError(Info.Email, platform + " (" + RuntimeInformation.OSArchitecture + ")", Environment.MachineName,
-						RuntimeInformation.OSDescription, appName, appVersion.ToString(), timestamp, label, Info.ToString(), isCrash);
+					project.Report.SetError(Info.Email, platform + " (" + RuntimeInformation.OSArchitecture + ")", deviceId,
+						os, appName, appVersion.ToString(), timestamp, label, Info.ToString(), isCrash);
 
 					project.Report.AttachFile(ErrorReportAttachedFileType.PlatformInfoFile, Info.ToJson(), InfoFileName);
 					for (int i = 0; i < files.Count; i++)
@@ -174,14 +179,12 @@ namespace Zennorio.ErrorReport
 		public class InfoBuilder
 		{
 			private readonly ErrorReportBuilder parent;
-			private readonly string appDataDirPath;
 			private readonly List<KeyValuePair<string, Dictionary<string, string>>> customGroups = new List<KeyValuePair<string, Dictionary<string, string>>>();
 			private readonly List<KeyValuePair<string, Exception>> internalExceptions = new List<KeyValuePair<string, Exception>>();
 
-			internal InfoBuilder(ErrorReportBuilder parent, string appDataDirPath)
+			internal InfoBuilder(ErrorReportBuilder parent)
 			{
 				this.parent = parent;
-				this.appDataDirPath = appDataDirPath;
 			}
 
 			/// <summary>
@@ -234,7 +237,6 @@ namespace Zennorio.ErrorReport
 					new JProperty("userClickedSend", UserClickedSend),
 					new JProperty("isSilentReport", IsSilentReport),
 					new JProperty("appLanguage", AppLanguage?.Name),
-					new JProperty("appDataDirPath", appDataDirPath),
 					new JProperty("exception", Exception == null ? null : Print(Exception)),
 					new JProperty("custom", new JObject(customGroups.Select(g => new JProperty(g.Key, new JObject(g.Value.Select(p => new JProperty(p.Key, p.Value))))))),
 					new JProperty("internalExceptions", new JArray(internalExceptions.Select(p => new JObject(
@@ -247,7 +249,7 @@ namespace Zennorio.ErrorReport
 				var sb = new StringBuilder();
 				sb.Append(parent.appName).Append(' ').Append(parent.appVersion).Append(" (").Append(parent.platform).AppendLine(")");
 				sb.Append("Time (UTC): ").AppendLine(ProjectArchive.ToUtcDateTimeSecondsString(parent.timestamp));
-				sb.Append("OS: ").AppendLine(RuntimeInformation.OSDescription);
+				sb.Append("OS: ").AppendLine(parent.os);
 				if (!string.IsNullOrEmpty(Email))
 					sb.Append("Email: ").AppendLine(Email);
 				if (AppLanguage != null)

@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Zennorio.Core;
+using Zennorio.Utils;
 
 namespace Zennorio.ErrorReport
 {
@@ -89,8 +90,8 @@ namespace Zennorio.ErrorReport
 		}
 
 		/// <summary>
-		/// Uploads the unsent reports of the folder in the background, oldest first. Failures are
-		/// ignored: those reports stay unsent for the next call.
+		/// Uploads the unsent reports of the folder in the background, oldest first. Failures go to
+		/// <see cref="ZennorioUtils.SilentErrorLog"/>; those reports stay unsent for the next call.
 		/// </summary>
 		public static void BeginSendUnsentReports(string directoryPath)
 		{
@@ -108,8 +109,9 @@ namespace Zennorio.ErrorReport
 						.Where(f => string.Equals(Path.GetExtension(f), ReportFileExtension, StringComparison.OrdinalIgnoreCase))
 						.OrderBy(f => f, StringComparer.Ordinal).ToArray();
 				}
-				catch
+				catch (Exception e)
 				{
+					ZennorioUtils.RaiseSilentErrorLog("Failed to list unsent error reports!", e);
 					return;
 				}
 
@@ -119,7 +121,10 @@ namespace Zennorio.ErrorReport
 					{
 						await SendAsync(report, CancellationToken.None, null).ConfigureAwait(false);
 					}
-					catch { }
+					catch (Exception e)
+					{
+						ZennorioUtils.RaiseSilentErrorLog("Failed to send error report! (" + report + ")", e);
+					}
 				}
 			});
 		}
