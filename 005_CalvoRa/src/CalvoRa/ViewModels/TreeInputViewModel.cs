@@ -4,7 +4,6 @@ using Zennorio.Core;
 using Zennorio.Logger;
 using Zennorio.Shared.Misc;
 using Zennorio.Taxonomy2;
-using Zennorio.Taxonomy2.Windows;
 using Zennorio.Translation2;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
