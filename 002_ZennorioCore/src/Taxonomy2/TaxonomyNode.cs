@@ -15,7 +15,7 @@ namespace Zennorio.Taxonomy2
 		/// <summary>
 		/// The column of the taxonomy table read by <see cref="ElasticLimit"/>.
 		/// </summary>
-		public const string ElasticLimitConstantName = "Elastic Limit %";
+		private const string ElasticLimitConstantName = "Elastic Limit %";
 
 		private static readonly ReadOnlyCollection<string> NoNames = new ReadOnlyCollection<string>(new string[0]);
 
