@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Nito.Collections;
 using Zennorio.DDAR.DataTypes;
 
-namespace PullingCollect
+namespace Zennorio.DDAR.PullingCollect
 {
     class GenericFramebuf
     {

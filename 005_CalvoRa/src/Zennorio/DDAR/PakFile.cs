@@ -342,7 +342,7 @@ namespace Zennorio.DDAR
             // up in the entry counts.
             if (chunk.Error != ChunkError.None && chunk.Error != ChunkError.FastLzRecovered)
             {
-                yield return new PakEntry(null, chunk, EntryError.UnrecoverableChunk, null, null);
+                yield return new PakEntry(null, chunk, EntryError.ChunkCorrupt, null, null);
                 yield break;
             }
 

@@ -34,6 +34,10 @@ namespace Zennorio.DDAR
         /// Arbitrary data, like a measurement or a report.
         /// </summary>
         public const string GenericFrame = "LDC";
+        /// <summary>
+        /// Calibration multiplier for the DS2 wind speed.
+        /// </summary>
+        public const string DS2_MULT = "DS2_MULT";
 
         /// <summary>
         /// Generic case sensitive comparer for all tags.
@@ -62,7 +66,8 @@ namespace Zennorio.DDAR
                 Comparer.Equals(tag, MI) ||
                 Comparer.Equals(tag, TX20) ||
                 Comparer.Equals(tag, TX20MULT) ||
-                Comparer.Equals(tag, GenericFrame);
+                Comparer.Equals(tag, GenericFrame) ||
+                Comparer.Equals(tag, DS2_MULT);
         }
 
         /// <summary>
