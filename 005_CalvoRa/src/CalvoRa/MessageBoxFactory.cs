@@ -3,7 +3,7 @@ using Zennorio.DDAR.PakFormat;
 using Zennorio.Translation2;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
-using CalvoRa.Model.Server.Algorithm;
+using static CalvoRa.Model.Server.Algorithm;
 using CalvoRa.ViewModels;
 using CalvoRa.Views;
 using System;

@@ -1,14 +1,9 @@
 using CalvoRa.Model.Common;
 using CalvoRa.Model.Common.FileFormats;
-using CalvoRa.Model.Common.FileFormats.AnemometerTxtJson;
-using CalvoRa.Model.Common.PrintInformation;
 using CalvoRa.Model.Common.Project;
 using Zennorio.DDAR;
 using Zennorio.DDAR.DataTypes;
 using Mechanical3.Core;
-using Mechanical3.Core.Data;
-using Mechanical3.Core.Pak;
-using Mechanical3.Core.Units.UnitsNet;
 using System;
 using System.IO.Compression;
 using System.Linq;
@@ -175,8 +170,8 @@ namespace CalvoRa {
 					case ParsedDataKind.INC:
 						return InclinometerAxisFormat.Meas;
 					case ParsedDataKind.FI2:
-					case ParsedDataKind.RwHHpISO:
-					case ParsedDataKind.RwHP1ISO:
+					case ParsedDataKind.FI3:
+					case ParsedDataKind.MI:
 						return InclinometerAxisFormat.FI;
 					default: break; // Nothing, try other sources to determine axis format
 				}

@@ -2,8 +2,6 @@ using CalvoRa.Model.Common.FileFormats;
 using CalvoRa.ViewModels;
 using Zennorio;
 using Zennorio.ErrorReport;
-using Mechanical3.Core.Pak;
-using Mechanical3.Core.Units.UnitsNet;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using CalvoRa.Model.Common;
-using CalvoRa.Model.Server.WindDirection;
+using static CalvoRa.Model.Server.WindDirection;
 
 namespace CalvoRa
 {

@@ -312,7 +312,7 @@ namespace CalvoRa {
 		/// </summary>
 		/// <param name="cancellationToken"></param>
 		/// <returns></returns>
-		public async Task<(bool? result, string errorMessage)> TryAuthenticateAsync(CancellationToken cancellationToken) {
+		public async Task<(bool? IsValid, string ErrorMessage)> TryAuthenticateAsync(CancellationToken cancellationToken) {
 			// The system UUID is URL-encoded. When it cannot be read, an empty uid is sent.
 			string uid = WebUtility.UrlEncode(ZennorioUtils.TryGetSystemUUID(RalriVioErrorReport.AppDataDirPath) ?? string.Empty);
 			string authUrl = ToUrl($"v1/auth?uid={uid}");

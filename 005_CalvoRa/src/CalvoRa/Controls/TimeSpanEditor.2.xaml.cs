@@ -1,4 +1,3 @@
-using CalvoRa.MVVM;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
 using System;

@@ -14,7 +14,7 @@ namespace CalvoRa.ViewModels
 	using Mechanical3.MVVM;
 	using Zennorio.Translation2;
 	using Zennorio.Translation2.WPF;
-	using Controls.TimeSpanEditor;
+	using static CalvoRa.Controls.TimeSpanEditor;
 
 
 	/// <summary>
@@ -176,7 +176,7 @@ namespace CalvoRa.ViewModels
 			await MessageBoxFactory.ShowCorruptDataWarning_IfNecessaryAsync(
 				projectFileName,
 				pakFileEntryStats,
-				showMessageBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
+				showMsgBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
 
 			if (usable == false)
 			{
@@ -211,7 +211,7 @@ namespace CalvoRa.ViewModels
 					await MessageBoxFactory.ShowCorruptDataWarning_IfNecessaryAsync(
 						projectFileName + "/anemometer",
 						pakFileEntryStats,
-						showMessageBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
+						showMsgBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
 				}
 
 				InclinometerData[] inclinometerData = null;
@@ -230,7 +230,7 @@ namespace CalvoRa.ViewModels
 					await MessageBoxFactory.ShowCorruptDataWarning_IfNecessaryAsync(
 						projectFileName + "/inclinometer",
 						pakFileEntryStats,
-						showMessageBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
+						showMsgBox: this.mainVM.SettingsFileViewModel.ShowCorruptFileWarningMessageBox);
 				}
 
 				// An overlap check is made even when one side is null; its result for missing data

@@ -160,7 +160,7 @@ namespace CalvoRa.ViewModels
                     {
                         // With IJ the sample X and Y are drawn as they are; with FI the two axes
                         // are swapped.
-                        if (AxisFormat == PlotDataSources.InclinometerAxisFormat.IJ)
+                        if (AxisFormat == PlotDataSources.InclinometerAxisFormat.Meas)
                         {
                             return new CompassPoint(data[idx].X, data[idx].Y);
                         }
@@ -201,7 +201,7 @@ namespace CalvoRa.ViewModels
 
             _points.AddRange(Enumerable.Range(beginWithClamping, countInCulledData).Select(idx =>
             {
-                if (AxisFormat == PlotDataSources.InclinometerAxisFormat.IJ)
+                if (AxisFormat == PlotDataSources.InclinometerAxisFormat.Meas)
                 {
                     return new CompassPoint(culledData[idx].X, culledData[idx].Y);
                 }

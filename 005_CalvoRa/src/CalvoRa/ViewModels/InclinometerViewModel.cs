@@ -74,14 +74,14 @@ namespace CalvoRa.ViewModels {
 				// The switch builds a new project view model; the callback re-adds the anemometer
 				// data and then this same path to the new one, so this instance reports itself
 				// discarded and stops here.
-				await mainVM.SwitchToProjectType(newRalriVio: !isRalriVio, assignDirAlsoToAnemometer: async (ProjectViewModel oldProjectVM, ProjectViewModel newProjectVM) => {
+				await mainVM.SwitchToProjectType(newProjectTypeIsRalriVio: !isRalriVio, onProjectChange: async (ProjectViewModel oldProjectVM, ProjectViewModel newProjectVM) => {
 					await MigrateAnemometerData(oldProjectVM, newProjectVM);
 
 					// The cast assumes the storage is DotNetStorage, because the new view model is
 					// fed a native path as if picked in an open dialog.
 					DotNetStorage dotNetStorage = (DotNetStorage)storage;
 					string absInclinometerDirPath = dotNetStorage.GetNativePath(fileOrDirectoryPath);
-					await newProjectVM.InputViewModel.InclinometerViewModel.SimulateOpenDialogSuccess(absInclinometerDirPath, isDirectory: false);
+					await newProjectVM.InputViewModel.InclinometerViewModel.SimulateOpenDialogSuccess(absInclinometerDirPath, showLoadedFromProject: false);
 				});
 				return FileAddResult.ViewModelDiscarded;
 			}
@@ -213,8 +213,8 @@ namespace CalvoRa.ViewModels {
 			// The comparison goes through GpsRollover and does not compare the minimum and maximum
 			// timestamps directly.
 			bool isOverlapping = GpsRollover.AreTimeRangesOverlapping(
-				timeRange1: (inclMin, inclMax),
-				timeRange2: (anMin, anMax),
+				range1: (inclMin, inclMax),
+				range2: (anMin, anMax),
 				out _,
 				out _
 			);
@@ -235,12 +235,12 @@ namespace CalvoRa.ViewModels {
 			// back to the old project's extracted raw files directory.
 			bool selectedPathIsDirectory = Directory.Exists(anemometerSelectedPath);
 			if (selectedPathIsDirectory) {
-				await newProjectVM.InputViewModel.AnemometerViewModel.SimulateOpenDialogSuccess(anemometerSelectedPath, isDirectory: false);
+				await newProjectVM.InputViewModel.AnemometerViewModel.SimulateOpenDialogSuccess(anemometerSelectedPath, showLoadedFromProject: false);
 			} else {
 				// if the folder no longer exists...
 				string tempPath = oldProjectVM.Project.Anemometer.ExtractedRawFilesDirPath;
-				// Unlike the branch above, this call passes isDirectory: true.
-				await newProjectVM.InputViewModel.AnemometerViewModel.SimulateOpenDialogSuccess(tempPath, isDirectory: true);
+				// Unlike the branch above, this call passes showLoadedFromProject: true.
+				await newProjectVM.InputViewModel.AnemometerViewModel.SimulateOpenDialogSuccess(tempPath, showLoadedFromProject: true);
 			}
 		}
 

@@ -3,7 +3,7 @@ using CalvoRa.Model.Common.FileFormats;
 using Zennorio.Translation2;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
-using RollingMedian;
+using static CalvoRa.RollingMedian;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;

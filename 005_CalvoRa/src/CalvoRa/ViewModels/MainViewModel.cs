@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Mechanical3.Core;
-using Mechanical3.MVVM.PropertyChangedBase;
+using static Mechanical3.MVVM.PropertyChangedBase;
 using Mechanical3.IO.FileSystems;
-using Mechanical3.MVVM.CommandLineHandling;
 using System.Threading;
 using System.Reflection;
 using Mechanical3.Misc;
-using CalvoRa.Resources;
 using CalvoRa.Views;
 using System.Threading.Tasks;
 using System.IO;
@@ -99,7 +97,7 @@ namespace CalvoRa.ViewModels
             //
             // Web api
             //
-            WebApi = new ZennorioWebApi(LoginViewModel, hostUrlOverride: SettingsFileViewModel.HostUrlOverride);
+            WebApi = new ZennorioWebApi(LoginViewModel, _baseUrl: SettingsFileViewModel.HostUrlOverride);
 
             //
             // Views
@@ -759,7 +757,7 @@ namespace CalvoRa.ViewModels
                 // updating.
                 await Task.Run(() =>
                 {
-                    this.CurrentProjectViewModel.Save(filePath, updateLastSaveFile: true);
+                    this.CurrentProjectViewModel.Save(filePath, markUnchanged: true);
                 });
 
                 ReturnFromBusyView(false);

@@ -8,7 +8,7 @@ namespace CalvoRa.ViewModels
 	using Mechanical3.Core;
 	using Zennorio.Translation2;
 	using Mechanical3.MVVM;
-	using CalvoRa.Model.Common.FileFormats.InclinometerElastometerBin;
+	using static CalvoRa.Model.Common.FileFormats.InclinometerElastometerBin;
 
 
 	public class OptionsViewModel : PropertyChangedBase

@@ -1,20 +1,16 @@
 using CalvoRa.Controls;
 using CalvoRa.Model.Common;
 using Zennorio.Core;
-using Zennorio.Shared.Misc;
 using Zennorio.Translation2;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
 using Mechanical3.Misc;
-using Mechanical3.Validation;
 using System;
 using System.Threading.Tasks;
-using Zennorio.Logger;
 using System.Windows;
 using System.ServiceModel.Channels;
 using System.IO;
 using CalvoRa.Model.Common.FileFormats;
-using Zennorio.Shared.Win32;
 using System.Runtime.ExceptionServices;
 
 namespace CalvoRa.ViewModels

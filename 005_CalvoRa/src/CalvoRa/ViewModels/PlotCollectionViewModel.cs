@@ -185,8 +185,8 @@ namespace CalvoRa.ViewModels
             foreach (var plot in Plots)
             {
                 var range = plot.FullXAxis;
-                if (range.min < min) min = range.min;
-                if (range.max > max) max = range.max;
+                if (range.Min < min) min = range.Min;
+                if (range.Max > max) max = range.Max;
             }
 
             foreach (var plot in Plots)
@@ -211,7 +211,7 @@ namespace CalvoRa.ViewModels
                     continue;
                 }
 
-                plot.SetCurrentXAxis(scale.min, scale.max, true);
+                plot.SetCurrentXAxis(scale.Min, scale.Max, true);
             }
         }
     }

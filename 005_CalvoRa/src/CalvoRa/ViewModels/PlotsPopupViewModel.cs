@@ -1,5 +1,4 @@
 using CalvoRa.Model.Common;
-using Mechanical3.Core.Extensions;
 using Mechanical3.MVVM;
 using System;
 

@@ -3,23 +3,13 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 
 using CalvoRa.Controls;
-using CalvoRa.Model.Assets;
-using CalvoRa.Model.PlantItems;
-using CalvoRa.Model.Mathematics.RalriVio2;
-using CalvoRa.Model.Mathematics.RalriVio2.UI;
-using CalvoRa.Model.Mathematics.MovingAverageFilter;
 
 using Zennorio.Utils;
-using Zennorio.Utils.UI;
 using Zennorio.Translation2;
 using Zennorio.WPF.Utils;
 
 using Mechanical3.Core;
-using Mechanical3.Figure;
-using Mechanical3.Figure.UI;
-using Mechanical3.Figure.StatInspector;
 using Mechanical3.MVVM;
-using Mechanical3.MVVM.FileManager;
 
 namespace CalvoRa.ViewModels
 {
@@ -72,7 +62,7 @@ namespace CalvoRa.ViewModels
 			/// OK when the list is empty or holds no Error-level entry, so warnings alone keep it
 			/// OK.
 			/// </summary>
-			public BoxStatus Status => (this.Count == 0 || this.All(item => item.Level != ErrorMessageViewModel.ErrorLevel.Error)) ? BoxStatus.OK : BoxStatus.Error;
+			public BoxStatus Status => (this.Count == 0 || this.All(item => item.Level != ErrorMessageViewModel.Severity.Error)) ? BoxStatus.OK : BoxStatus.Error;
 
 			/// <summary>
 			/// Status is raised on every insert, remove and replace, so bindings refresh whichever

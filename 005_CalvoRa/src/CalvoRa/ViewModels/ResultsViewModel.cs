@@ -484,7 +484,7 @@ namespace CalvoRa.ViewModels
             // The direct cast throws if the current view is some other view type. When there is no
             // view or no content, nothing is written and the file stays empty.
             ScrollViewer viewer = ((ResultsView)mainVM.CurrentView)?.scrollViewer;
-            if (!(viewer?.Content is UIElement view))
+            if (!(viewer?.Content is System.Windows.UIElement view))
             {
                 return;
             }

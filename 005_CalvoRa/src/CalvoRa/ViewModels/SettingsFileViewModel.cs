@@ -5,14 +5,14 @@ using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using CalvoRa.Model.Common.FileFormats.InclinometerElastometerBin;
+using static CalvoRa.Model.Common.FileFormats.InclinometerElastometerBin;
 using CalvoRa.Model.Common.Project;
 using Zennorio.Translation2;
 using Zennorio.WPF.Utils;
 using Mechanical3.Core;
 using Mechanical3.DataStores;
 using Mechanical3.IO.FileSystems;
-using Mechanical3.MVVM.PropertyChangedBase;
+using static Mechanical3.MVVM.PropertyChangedBase;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -3,7 +3,6 @@ using CalvoRa.Model.Common.Project;
 using CalvoRa.Model.Server;
 using Zennorio.Translation2;
 using Mechanical3.Core;
-using Mechanical3.Core.Extensions;
 using Mechanical3.MVVM;
 using System;
 using System.Collections.Generic;
@@ -178,7 +177,7 @@ namespace CalvoRa.ViewModels
             PlotSlidersVM.UpdateCurrent(
                 PlotSlidersVM.SliderMinimum +
                 (PlotSlidersVM.SliderMaximum - PlotSlidersVM.SliderMinimum) / 2,
-                forceRaisePropertyChanged: true);
+                updateVerticalLine: true);
 
             PlotCollectionVM.SetHorizontalRange(
                 PlotSlidersVM.RangeMinTimestamp, 
@@ -238,7 +237,7 @@ namespace CalvoRa.ViewModels
                 }
 
                 // show busy view
-                BusyViewModel busyVM = mainVM.ShowBusyView(doProgress: true);
+                BusyViewModel busyVM = mainVM.ShowBusyView(transitionForwards: true);
                 busyVM.ProgressString = Translation.Current.Get("BusyView", "ProcessingData");
                 // Failing to queue the upload only logs a warning and does not stop the
                 // evaluation.

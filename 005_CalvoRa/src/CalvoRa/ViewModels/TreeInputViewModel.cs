@@ -1,14 +1,10 @@
 using CalvoRa.Controls;
 using CalvoRa.Views;
 using Zennorio.Core;
-using Zennorio.Logger;
-using Zennorio.Shared.Misc;
 using Zennorio.Taxonomy2;
-using Zennorio.Taxonomy2.Windows;
 using Zennorio.Translation2;
 using Mechanical3.Core;
 using Mechanical3.MVVM;
-using Mechanical3.Validation;
 using System;
 using System.Windows;
 

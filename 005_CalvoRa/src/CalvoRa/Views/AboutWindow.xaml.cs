@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using CalvoRa.Resources;
 using MahApps.Metro.Controls;
 using Mechanical3.Misc;
 

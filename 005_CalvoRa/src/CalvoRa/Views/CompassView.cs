@@ -1,5 +1,5 @@
 using Mechanical3.MVVM;
-using CalvoRa.Model.Server.Algorithm;
+using static CalvoRa.Model.Server.Algorithm;
 using CalvoRa.ViewModels;
 using System;
 using System.Windows;

@@ -163,7 +163,7 @@ namespace CalvoRa.Views
 			{
 				// Shows a busy view while Dispose releases file locks; DataContext is cleared
 				// afterwards on the UI thread.
-				BusyViewModel busyVM = mainVM.ShowBusyView();
+				BusyViewModel busyVM = mainVM.ShowBusyView(true);
 				busyVM.ProgressString = Translation.Current.Get("BusyView", "Logout", null);
 				mainVM.Dispose();
 				UI.Invoke(() =>
@@ -215,7 +215,7 @@ namespace CalvoRa.Views
 			exit = false;
 			Version currentVer = Version.Parse(MainViewModel.AppVersionNumber);
 			var unsubstitutedInfo = LatestAppInstaller.MetadataFileUrl.GetClientInfoDict(currentVer, appDataDirPath);
-			Uri url = LatestAppInstaller.MetadataFileUrl.GetRalriVio(unsubstitutedInfo);
+			string url = LatestAppInstaller.MetadataFileUrl.GetRalriVio(unsubstitutedInfo);
 			LatestAppInstaller info = LatestAppInstaller.DownloadLatestInfo(url, unsubstitutedInfo, UpdaterIntegration.Default, appDataDirPath: appDataDirPath);
 			// A null info yields no downgrade offer, and then nothing at all is logged.
 			bool offerDowngrade = info?.OfferDowngrade(currentVer) ?? false;

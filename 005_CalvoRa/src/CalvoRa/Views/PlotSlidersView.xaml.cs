@@ -30,7 +30,7 @@ namespace CalvoRa.Views
             // Each wheel event moves exactly one second, whatever its size, so a Delta of -240
             // still moves -1 s.
             var delta = TimeSpan.FromSeconds(e.Delta < 0 ? -1 : +1);
-            vm.UpdateCurrent(vm.CurrentTimestamp + delta, keepStartEnd: true);
+            vm.UpdateCurrent(vm.CurrentTimestamp + delta, updateSlider: true);
             // Handled here in the preview so the slider does not also apply its own wheel step.
             e.Handled = true;
         }
