@@ -16,6 +16,7 @@ namespace CalvoRa {
 		/// </summary>
 		private readonly ErrorReportBuilder errorReportBuilder;
 		private string loginEmailAddress = string.Empty;
+		private static CalvoRa.Views.MainWindow MainWindow;
 		internal static string AppDataDirPath { get { return MainViewModel.TryGetInstance()?.AppDataFileSystem?.ToHostPath(null); } }
 
 		private RalriVioErrorReport(Exception exception) {

@@ -28,6 +28,8 @@ namespace CalvoRa.ViewModels
 		private readonly PropertyChangedActions propertyChanged;
 		private ComboBoxItem selectedDevice;
 		private TimeSpan initialEnabledUtcOffset;
+		private Controls.TimeSpanEditor.ViewModel enabledUtcVM;
+		private Controls.TimeSpanEditor.ViewModel disabledUtcVM;
 		#endregion
 
 

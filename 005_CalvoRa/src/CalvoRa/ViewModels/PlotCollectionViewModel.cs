@@ -6,6 +6,8 @@ namespace CalvoRa.ViewModels
 {
     public partial class PlotCollectionViewModel
     {
+        private readonly ObservableCollection<PlotViewModelBase> plots;
+
         public PlotCollectionViewModel()
         {
             plots = new ObservableCollection<PlotViewModelBase>();

@@ -696,6 +696,8 @@ namespace CalvoRa.ViewModels
 
         #region Details
 
+        public ErrorMessageCollection SafetyFactorErrorMessages { get; private set; }
+
         private void InitializeDetails()
         {
             // Initialize messages

@@ -12,6 +12,9 @@ namespace CalvoRa.Views
 {
 	public partial class ErrorReportWindow : MetroWindow
 	{
+		private readonly RalriVioErrorReport errorReport;
+		private bool reportSent;
+
 		#region Constructors
 		public ErrorReportWindow(RalriVioErrorReport report)
 		{

@@ -17,6 +17,9 @@ namespace CalvoRa.Views
 {
 	public partial class PlotView : UserControl
 	{
+		public const double VerticalLineWidthPx = 2;
+		public const int MinYAxisOffset = 60;
+
 		/// <summary>
 		/// Colors handed to the signal plot for drawing dense sample regions.
 		/// </summary>
