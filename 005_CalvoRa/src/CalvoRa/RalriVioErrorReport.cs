@@ -4,6 +4,7 @@ using Zennorio;
 using Zennorio.ErrorReport;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
