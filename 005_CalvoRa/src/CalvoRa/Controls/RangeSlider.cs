@@ -51,6 +51,8 @@ namespace CalvoRa.Controls
 
         public RangeSlider()
         {
+            // The slider draws itself and arranges its thumbs; no theme template is applied.
+            OverridesDefaultStyle = true;
             lowerThumb = CreateThumb();
             lowerThumb.DragDelta += (s, e) => SetCurrentValue(LowerValueProperty, Clamp(LowerValue + ToValueDelta(e.HorizontalChange), Minimum, UpperValue));
             upperThumb = CreateThumb();
