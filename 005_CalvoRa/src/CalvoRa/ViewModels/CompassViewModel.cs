@@ -158,7 +158,7 @@ namespace CalvoRa.ViewModels
                 {
                     _points.AddRange(Enumerable.Range(beginIndex, count).Select(idx =>
                     {
-                        // With IJ the sample X and Y are drawn as they are; with FI the two axes
+                        // With Meas the sample X and Y are drawn as they are; with FI the two axes
                         // are swapped.
                         if (AxisFormat == PlotDataSources.InclinometerAxisFormat.Meas)
                         {
