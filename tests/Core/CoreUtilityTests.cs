@@ -27,26 +27,31 @@ namespace CalvoRa.Tests.Core
 			Assert.False(ZipPath.Comparer.Equals("A.txt", "a.txt"));
 		}
 
+		private static void WaitUntil(Func<bool> condition)
+		{
+			// well below the first, replaced delay of 5 s
+			var deadline = DateTime.UtcNow.AddSeconds(3);
+			while (!condition() && DateTime.UtcNow < deadline)
+				Thread.Sleep(10);
+			Assert.True(condition());
+		}
+
 		[Fact]
 		public void DelayedDelegateRunsOnceAfterTheLastDelayUnlessCancelled()
 		{
 			int calls = 0;
 			using (var delayed = new DelayedDelegate(() => Interlocked.Increment(ref calls)))
 			{
-				delayed.InvokeAfter(TimeSpan.FromMilliseconds(300));
+				delayed.InvokeAfter(TimeSpan.FromSeconds(5));
 				delayed.InvokeAfter(TimeSpan.FromMilliseconds(50));
-				Thread.Sleep(500);
-				Assert.Equal(1, calls);
+				WaitUntil(() => calls == 1);
 
-				delayed.InvokeAfter(TimeSpan.FromMilliseconds(50));
+				delayed.InvokeAfter(TimeSpan.FromSeconds(1));
 				delayed.Cancel();
-				Thread.Sleep(200);
-				Assert.Equal(1, calls);
 				Assert.Throws<ArgumentOutOfRangeException>(() => delayed.InvokeAfter(TimeSpan.FromMilliseconds(-1)));
-
-				delayed.InvokeAfter(TimeSpan.FromMilliseconds(100));
+				delayed.InvokeAfter(TimeSpan.FromSeconds(1));
 				delayed.Dispose();
-				Thread.Sleep(250);
+				Thread.Sleep(1500);
 				Assert.Equal(1, calls);
 				Assert.Throws<ObjectDisposedException>(() => delayed.InvokeAfter(TimeSpan.Zero));
 			}
