@@ -62,7 +62,7 @@ namespace Zennorio.Core.SerialPort
 			{
 			}
 
-			public void Open()
+			public new void Open()
 			{
 				try
 				{
@@ -83,12 +83,12 @@ namespace Zennorio.Core.SerialPort
 				}
 			}
 
-			public void Close()
+			public new void Close()
 			{
 				this.Dispose(true);
 			}
 
-			public void Dispose()
+			public new void Dispose()
 			{
 				this.Dispose(true);
 			}

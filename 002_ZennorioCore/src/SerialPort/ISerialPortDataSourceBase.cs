@@ -12,7 +12,7 @@ namespace Zennorio.Core.SerialPort
 
     public interface ISerialPortDataSource<TData> : ISerialPortDataSourceBase
     {
-        event EventHandler<TData> DataReceived;
+        new event EventHandler<TData> DataReceived;
     }
 
 }

@@ -64,7 +64,7 @@ namespace Mechanical3.Core
         /// Stores a value in <see cref="Exception.Data"/> under <paramref name="key"/> (a numbered key
         /// if it is taken already) and returns the same exception.
         /// </summary>
-        public static TException Store<TException>(this TException exception, string key, object value)
+        public static TException Store<TException>(this TException exception, string key, object? value)
             where TException : Exception
         {
             if (exception == null)
