@@ -23,7 +23,7 @@ namespace CalvoRa.ViewModels
 		/// </summary>
 		public class ErrorMessageCollection: ObservableCollection<ErrorMessageViewModel>
 		{
-			public int IndexOf(ErrorMessageViewModel vm)
+			public new int IndexOf(ErrorMessageViewModel vm)
 			{
 				for (int n = 0; n < this.Count; ++n)
 				{

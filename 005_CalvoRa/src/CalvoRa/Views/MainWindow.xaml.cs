@@ -78,7 +78,7 @@ namespace CalvoRa.Views
 			}
 		}
 
-		public new MainViewModel VM
+		public MainViewModel VM
 		{
 			get { return (MainViewModel)this.DataContext; }
 		}
