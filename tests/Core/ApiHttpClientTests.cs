@@ -29,11 +29,15 @@ namespace CalvoRa.Tests.Core
 			var listener = new HttpListener();
 			listener.Prefixes.Add(url);
 			listener.Start();
-			served = Task.Run(() =>
+			served = Task.Run(async () =>
 			{
 				try
 				{
-					var ctx = listener.GetContext();
+					// A client that gave up before sending its request never arrives: stop waiting then.
+					var next = listener.GetContextAsync();
+					if (await Task.WhenAny(next, Task.Delay(10000)) != next)
+						return;
+					var ctx = await next;
 					handler(ctx);
 					ctx.Response.Close();
 				}
