@@ -53,9 +53,8 @@ namespace CalvoRa.Model.Common.Project
 
         private void DeleteMessagePackFileOnly()
         {
-            // The parsed-data file sits inside the raw directory, so after DeleteRawDataFilesOnly
-            // it is usually gone already.
-            string messagePackPath = Path.Combine(ExtractedRawFilesDirPath, ParsedDataFileName);
+            // The parsed-data file sits beside the raw directory, in <name>/parsed_data.msgpack.
+            string messagePackPath = Path.Combine(Project.Files.ExtractedFilesDir, Name, ParsedDataFileName);
             if (File.Exists(messagePackPath))
                 File.Delete(messagePackPath);
         }
