@@ -1,52 +1,39 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using CalvoRa.Model.Common;
 using CalvoRa.Model.Common.FileFormats;
 using CalvoRa.Model.Common.Project;
+using CalvoRa.Tests.ModelCommon;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace CalvoRa.Tests.Project
 {
-	public class RalriVioProjectTests : IDisposable
+	public class RalriVioProjectTests : ModelTestFolder
 	{
 		private static readonly string MechanicalFormat = MechanicalAnemometerParser.FormatName;
 		private static readonly string InclinometerFormat = InclinometerCsvParser.FormatName;
-		private readonly string root = Path.Combine(Path.GetTempPath(), "calvora-project-" + Guid.NewGuid().ToString("N"));
-
-		public RalriVioProjectTests() => Directory.CreateDirectory(root);
-
-		public void Dispose() => Directory.Delete(root, true);
-
-		private string Dir(string name) => Directory.CreateDirectory(Path.Combine(root, name)).FullName;
 
 		// Mechanical anemometer log in local time (UTC+2): 10 lines, 1 s apart.
-		private string WriteAnemometerFile()
-		{
-			string path = Path.Combine(Dir("wind"), "wind2024_05_01_12_00_00.csv");
-			File.WriteAllLines(path, Enumerable.Range(0, 10).Select(i => $"2024-05-01 12:00:{i:00};{10 + i};{(i == 3 ? -90 : 45)}"));
-			return path;
-		}
+		private string WriteAnemometerDir()
+			=> WriteLines("wind/wind2024_05_01_12_00_00.csv", Enumerable.Range(0, 10).Select(i => $"2024-05-01 12:00:{i:00};{10 + i};{(i == 3 ? -90 : 45)}").ToArray());
 
 		// Zennorio Inclinometer folder: two files, 100 ms per line, UTC.
 		private string WriteInclinometerDir()
 		{
-			string dir = Dir("incl");
-			File.WriteAllLines(Path.Combine(dir, "2024-05-01 10_00_00.csv"), Enumerable.Range(0, 20).Select(i => $"X={i * 0.01:0.00} Y=-0.5"));
-			File.WriteAllLines(Path.Combine(dir, "2024-05-01 10_00_02.csv"), Enumerable.Range(0, 20).Select(i => $"X=0.3 Y={i * 0.02:0.00}"));
-			return dir;
+			WriteLines("incl/2024-05-01 10_00_00.csv", Enumerable.Range(0, 20).Select(i => $"X={i * 0.01:0.00} Y=-0.5").ToArray());
+			return WriteLines("incl/2024-05-01 10_00_02.csv", Enumerable.Range(0, 20).Select(i => $"X=0.3 Y={i * 0.02:0.00}").ToArray());
 		}
 
 		// Inclino-elastometer BIN folder: 16-byte records at 10 Hz (tilt = sign/integer byte + thousandths).
 		private string WriteInclinoElastometerBinDir()
 		{
-			string dir = Dir("bin");
+			string dir = null;
 			for (int file = 0; file < 2; file++)
-				File.WriteAllBytes(Path.Combine(dir, $"2024-05-01 10_00_0{2 * file}.bin"), Enumerable.Range(0, 20).SelectMany(i =>
+				dir = WriteBytes($"bin/2024-05-01 10_00_0{2 * file}.bin", Enumerable.Range(0, 20).SelectMany(i =>
 				{
 					var b = new byte[16] { 0xFA, 0x0C, 0x44, (byte)(0x80 | file), (byte)(10 * i), 0, 0, 0xF4, 0x01, 1, (byte)i, 1, 0, 2, 0, 0 };
 					int sum = b.Take(14).Sum(x => x);
@@ -66,8 +53,8 @@ namespace CalvoRa.Tests.Project
 		[Fact]
 		public void NewProjectWithRawDataSurvivesSaveAndOpen()
 		{
-			var project = RalriVioProject.CreateNew(true, Path.Combine(root, "x1"));
-			project.Anemometer.AddRawData(WriteAnemometerFile(), MechanicalFormat, TimeSpan.FromHours(2));
+			var project = RalriVioProject.CreateNew(true, Path.Combine(Root, "x1"));
+			project.Anemometer.AddRawData(WriteAnemometerDir(), MechanicalFormat, TimeSpan.FromHours(2));
 			project.Inclinometer.AddRawData(WriteInclinoElastometerBinDir(), InclinometerElastometerBin.InclinometerParser.FormatName, TimeSpan.Zero);
 			project.GPS.SetFileFormat(GpsTxtParser.FormatName);
 			project.Elastometer.SetFileFormat(0.5, 1.5, InclinometerElastometerBin.ElastometerParser.FormatName);
@@ -77,14 +64,14 @@ namespace CalvoRa.Tests.Project
 			r.ReferenceWindSpeedInKmh = 100;
 			r.StatisticalWindowLength = TimeSpan.FromMinutes(10);
 			r.MaxMergeError = TimeSpan.FromMilliseconds(500);
-			r.SelectedTimeRangeMin = new DateTime(2024, 5, 1, 10, 0, 1, DateTimeKind.Utc);
-			r.SelectedTimeRangeMax = new DateTime(2024, 5, 1, 10, 0, 8, DateTimeKind.Utc);
+			r.SelectedTimeRangeMin = Utc(10, 0, 1);
+			r.SelectedTimeRangeMax = Utc(10, 0, 8);
 			r.IsOutOfLeaf = true;
 			Assert.True(project.HasChanged);
 
 			var wind = project.Anemometer.ReParseRawData(out _, out _, out _);
 			Assert.Equal(10, wind.Length);
-			Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc), wind[0].Timestamp);
+			Assert.Equal(Utc(10, 0, 0), wind[0].Timestamp);
 			Assert.Equal(270, wind[3].DirectionInDegrees);
 			var (incl, strain, _) = project.Inclinometer.ReParseRawData(out _, out _, out _, out string inclFormat, out _);
 			Assert.Equal(InclinometerElastometerBin.InclinometerParser.FormatName, inclFormat);
@@ -92,7 +79,7 @@ namespace CalvoRa.Tests.Project
 			Assert.Equal((-1.05f, 0.5f), (incl[25].X, incl[25].Y));
 			Assert.Equal(0.5 * 257 / 244000, strain[1].Strain1, 6);
 
-			string fdr = Path.Combine(root, "tree.fdr");
+			string fdr = Path.Combine(Root, "tree.fdr");
 			project.SaveTo(fdr, null, null);
 			var names = EntryNames(fdr);
 			Assert.Contains("project.json", names);
@@ -100,7 +87,7 @@ namespace CalvoRa.Tests.Project
 			Assert.Contains("anemometer/raw_data/wind2024_05_01_12_00_00.csv", names);
 			Assert.Contains("inclinometer/raw_data/2024-05-01 10_00_02.bin", names);
 
-			var opened = RalriVioProject.LoadFrom(fdr, Path.Combine(root, "x2"));
+			var opened = RalriVioProject.LoadFrom(fdr, Path.Combine(Root, "x2"));
 			var o = opened.RalriVio;
 			Assert.True(o.IsRalriVio);
 			Assert.Equal("Park 7", o.TreeLocation);
@@ -129,8 +116,8 @@ namespace CalvoRa.Tests.Project
 		[Fact]
 		public void LegacyVersion1ArchiveImportsSettingsAndRawData()
 		{
-			var expectedWind = new[] { new AnemometerData(new DateTime(2024, 5, 1, 11, 0, 0, DateTimeKind.Utc), 45, 10, true) };
-			string fdr = Path.Combine(root, "old.fdr");
+			var expectedWind = new[] { new AnemometerData(Utc(11, 0, 0), 45, 10, true) };
+			string fdr = Path.Combine(Root, "old.fdr");
 			using (var zip = new ZipOutputStream(File.Create(fdr)))
 			{
 				void Add(string name, Action<Stream> write)
@@ -162,7 +149,7 @@ namespace CalvoRa.Tests.Project
 			using (var legacy = LegacyCalvoRaProject.LoadFrom(stream))
 				Assert.Equal(expectedWind, legacy.GetAnemometerData());
 
-			var project = RalriVioProject.LoadFrom(fdr, Path.Combine(root, "x"));
+			var project = RalriVioProject.LoadFrom(fdr, Path.Combine(Root, "x"));
 			Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), project.CreationDate);
 			Assert.Equal("Old oak", project.RalriVio.TreeLocation);
 			Assert.Equal(110.5f, project.RalriVio.ReferenceWindSpeedInKmh);
@@ -179,23 +166,23 @@ namespace CalvoRa.Tests.Project
 		[Fact]
 		public void OpeningAFileThatIsNoProjectArchiveFails()
 		{
-			string notZip = Path.Combine(root, "text.fdr");
+			string notZip = Path.Combine(Root, "text.fdr");
 			File.WriteAllText(notZip, "this is not a zip archive");
 			// Not an I/O error: MainViewModel.OpenProjectAsync shows those as a plain message box,
 			// every other failure goes to the error report.
-			Assert.Throws<ZipException>(() => RalriVioProject.LoadFrom(notZip, Path.Combine(root, "x1")));
+			Assert.Throws<ZipException>(() => RalriVioProject.LoadFrom(notZip, Path.Combine(Root, "x1")));
 
-			string noProjectJson = Path.Combine(root, "empty.fdr");
+			string noProjectJson = Path.Combine(Root, "empty.fdr");
 			using (var zip = new ZipOutputStream(File.Create(noProjectJson)))
 				zip.PutNextEntry(new ZipEntry("readme.txt"));
-			Assert.Throws<FormatException>(() => RalriVioProject.LoadFrom(noProjectJson, Path.Combine(root, "x2")));
+			Assert.Throws<FormatException>(() => RalriVioProject.LoadFrom(noProjectJson, Path.Combine(Root, "x2")));
 		}
 
 		[Fact]
 		public void LeanCopyLeavesOutRawDataAndHoldsDirectoryHashes()
 		{
-			var project = RalriVioProject.CreateNew(false, Path.Combine(root, "x"));
-			project.Anemometer.AddRawData(WriteAnemometerFile(), MechanicalFormat, TimeSpan.Zero);
+			var project = RalriVioProject.CreateNew(false, Path.Combine(Root, "x"));
+			project.Anemometer.AddRawData(WriteAnemometerDir(), MechanicalFormat, TimeSpan.Zero);
 			project.Inclinometer.AddRawData(WriteInclinometerDir(), InclinometerFormat, TimeSpan.Zero);
 			string anemometerHash = DirectoryHash.From(project.Anemometer.ExtractedRawFilesDirPath);
 			string parsedCache = Path.Combine(project.Files.ExtractedFilesDir, "anemometer", "parsed_data.msgpack");
@@ -240,20 +227,16 @@ namespace CalvoRa.Tests.Project
 		[Fact]
 		public void DirectoryHashFollowsContentOnly()
 		{
-			string a = Dir("a"), b = Dir("b");
-			foreach (string dir in new[] { a, b })
-			{
-				File.WriteAllText(Path.Combine(dir, "1.csv"), "x");
-				Directory.CreateDirectory(Path.Combine(dir, "sub"));
-				File.WriteAllText(Path.Combine(dir, "sub", "2.csv"), "y");
-			}
+			string a = WriteLines("a/1.csv", "x"), b = WriteLines("b/1.csv", "x");
+			WriteLines("a/sub/2.csv", "y");
+			WriteLines("b/sub/2.csv", "y");
 			string hash = DirectoryHash.From(a);
 			Assert.Equal(hash, DirectoryHash.From(b));
 			Assert.Equal(-1, hash.IndexOfAny(Path.GetInvalidFileNameChars()));
 
-			File.WriteAllText(Path.Combine(b, "sub", "2.csv"), "z");
+			WriteLines("b/sub/2.csv", "z");
 			Assert.NotEqual(hash, DirectoryHash.From(b));
-			File.WriteAllText(Path.Combine(b, "sub", "2.csv"), "y");
+			WriteLines("b/sub/2.csv", "y");
 			File.Move(Path.Combine(b, "sub", "2.csv"), Path.Combine(b, "2.csv"));
 			Assert.NotEqual(hash, DirectoryHash.From(b));
 		}
@@ -261,11 +244,11 @@ namespace CalvoRa.Tests.Project
 		[Fact]
 		public void ExportWritesTheChosenColumnsInsideTheRange()
 		{
-			DateTime t0 = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+			DateTime t0 = Utc(10, 0, 0);
 			var wind = Enumerable.Range(0, 5).Select(i => new AnemometerData(t0.AddSeconds(i), (ushort)(90 + i), 10 + i, true)).ToArray();
 			var incl = Enumerable.Range(0, 5).Select(i => new InclinometerData(t0.AddSeconds(i), 0.5f + i, 9)).ToArray();
 			var strain = new[] { ElastometerData.FromRelativeStrain(t0.AddSeconds(2), 0.002f, 0.001f) };
-			string csv = Path.Combine(root, "export.csv");
+			string csv = Path.Combine(Root, "export.csv");
 
 			DataExport.ExportTo(csv, t0.AddSeconds(1), t0.AddSeconds(3), wind, incl, strain,
 				true, true, false, false, true, false, false);
