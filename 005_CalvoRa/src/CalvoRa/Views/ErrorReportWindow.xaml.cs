@@ -79,7 +79,8 @@ namespace CalvoRa.Views
 					b.IsEnabled = false;
 
 				errorReport.TrySetUserClickedSend(true);
-				await errorReport.TrySaveAndSendAsync(CancellationToken.None);
+				if (!await errorReport.TrySaveAndSendAsync(CancellationToken.None))
+					throw new InvalidOperationException("The error report could not be sent!");
 				// Set only after a successful send, so closing the window afterwards does not save
 				// the report again as unsent.
 				reportSent = true;
