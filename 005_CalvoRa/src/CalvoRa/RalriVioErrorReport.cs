@@ -2,10 +2,9 @@ using CalvoRa.Model.Common.FileFormats;
 using CalvoRa.ViewModels;
 using Zennorio;
 using Zennorio.ErrorReport;
-using Mechanical3.Core.Pak;
-using Mechanical3.Core.Units.UnitsNet;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +17,7 @@ namespace CalvoRa {
 		/// </summary>
 		private readonly ErrorReportBuilder errorReportBuilder;
 		private string loginEmailAddress = string.Empty;
+		private static CalvoRa.Views.MainWindow MainWindow;
 		internal static string AppDataDirPath { get { return MainViewModel.TryGetInstance()?.AppDataFileSystem?.ToHostPath(null); } }
 
 		private RalriVioErrorReport(Exception exception) {
