@@ -149,6 +149,9 @@ namespace CalvoRa.Tests.ModelServer
 			Near(Pearson(pts), r.TrunkCorrelationCoefficient);
 			Near((p - err) / Q(120), r.TrunkSafetyFactor);
 			Assert.Empty(r.TrunkOutlierIndexes);
+			// Inclinometer and elastometer samples pair only within 50 ms.
+			Near(p, Evaluate(RisingWind, Tilts(RisingWind, 1, 1, 1, 1, 1), strains, TimeSpan.FromMilliseconds(40)).TrunkCriticalWindPressureInPa);
+			Assert.Throws<FormatException>(() => Evaluate(RisingWind, Tilts(RisingWind, 1, 1, 1, 1, 1), strains, TimeSpan.FromMilliseconds(60)));
 
 			// Strain is ignored unless some sample has both strains nonzero.
 			ModelResult noStrain2 = Evaluate(RisingWind, Tilts(RisingWind, 1, 1, 1, 1, 1), strains, strain2Ratio: 0);
