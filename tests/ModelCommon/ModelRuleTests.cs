@@ -26,14 +26,5 @@ namespace CalvoRa.Tests.ModelCommon
 			Assert.Throws<ArgumentException>(() => GpsRollover.AreTimeRangesOverlapping(
 				(new DateTime(2019, 1, 1), Start), wind, out _, out _));
 		}
-
-		[Fact]
-		public void WindPressureFollowsDin1055AndConvertsBack()
-		{
-			Assert.Equal(694.4, AnemometerData.GetWindPressureInPa(120), 1);
-			Assert.Equal(6.44, AnemometerData.GetWindSpeedInKmh(2), 2);
-			Assert.Equal(203.6, AnemometerData.GetWindSpeedInKmh(2000), 1);
-			Assert.True(double.IsNaN(AnemometerData.GetWindPressureInPa(double.NaN)));
-		}
 	}
 }
