@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace CalvoRa.Model.Common
 {
@@ -63,17 +64,19 @@ namespace CalvoRa.Model.Common
         }
 
         /// <summary>
-        /// Returns true when the data (ordered by time) spans at least <paramref name="minDuration"/>.
-        /// Otherwise <paramref name="invalidDuration"/> is the span found (last − first; zero without
-        /// data); it is null when the duration is valid.
+        /// Returns true when the samples that carry strain (both strains non-zero, data ordered by
+        /// time) span at least <paramref name="minDuration"/>. Otherwise <paramref name="invalidDuration"/>
+        /// is the span found (last − first such sample; zero without one); it is null when the
+        /// duration is valid.
         /// </summary>
         public static bool HasValidDataDuration(ElastometerData[] data, TimeSpan minDuration, out TimeSpan? invalidDuration)
         {
-            TimeSpan duration = (data == null || data.Length == 0)
+            var strained = (data ?? new ElastometerData[0]).Where(d => d.Strain1 != 0 && d.Strain2 != 0).ToArray();
+            TimeSpan duration = strained.Length == 0
                 ? TimeSpan.Zero
-                : data[data.Length - 1].Timestamp - data[0].Timestamp;
+                : strained[strained.Length - 1].Timestamp - strained[0].Timestamp;
 
-            if (data != null && data.Length != 0 && duration >= minDuration)
+            if (strained.Length != 0 && duration >= minDuration)
             {
                 invalidDuration = null;
                 return true;

@@ -272,13 +272,15 @@ namespace CalvoRa.Tests.ModelServer
 			Assert.False(ModelResultAnalyzer.CalculateHasTooShortElastometerDuration(project, out TimeSpan? none));
 			Assert.Null(none);
 
-			// 600 BIN records at 10 Hz: FA 0C 44, X and Y 0.000, N, N1, N2 (u16le), byte sum of 0-13.
+			// 70 minutes of BIN records at 10 Hz: FA 0C 44, X and Y 0.000, N, N1, N2 (u16le), byte sum
+			// of 0-13. Strain only in the first 25 minutes, zero after it.
 			string raw = Path.Combine(dir + "-raw", "bin");
 			Directory.CreateDirectory(raw);
 			try {
 				var bytes = new List<byte>();
-				for (int i = 0; i < 600; i++) {
-					var rec = new byte[] { 0xFA, 0x0C, 0x44, 0, 0, 0, 0, 0, 0, 0, (byte)i, 1, (byte)i, 2 };
+				for (int i = 0; i < 42000; i++) {
+					byte lo = (byte)(i < 15000 ? i : 0), hi = (byte)(i < 15000 ? 1 : 0);
+					var rec = new byte[] { 0xFA, 0x0C, 0x44, 0, 0, 0, 0, 0, 0, 0, lo, hi, lo, hi };
 					int sum = rec.Sum(b => b);
 					bytes.AddRange(rec.Concat(new[] { (byte)sum, (byte)(sum >> 8) }));
 				}
@@ -287,7 +289,7 @@ namespace CalvoRa.Tests.ModelServer
 				project.Elastometer.SetFileFormat(1, 1, "Zennorio Inclino-Elastometer / Elastometer");
 
 				Assert.True(ModelResultAnalyzer.CalculateHasTooShortElastometerDuration(project, out TimeSpan? span));
-				Assert.Equal(TimeSpan.FromSeconds(59.9), span);
+				Assert.Equal(TimeSpan.FromSeconds(1499.9), span);
 			}
 			finally {
 				Directory.Delete(dir + "-raw", true);
