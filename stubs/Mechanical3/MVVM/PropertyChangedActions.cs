@@ -11,7 +11,7 @@ namespace Mechanical3.MVVM
     public class PropertyChangedActions : IDisposable
     {
         private readonly object syncLock = new object();
-        private List<Registration> registrations = new List<Registration>();
+        private List<PathLink> registrations = new List<PathLink>();
 
         /// <summary>
         /// Runs <paramref name="action"/> whenever <paramref name="source"/> reports a change of
@@ -23,45 +23,40 @@ namespace Mechanical3.MVVM
         }
 
         /// <summary>
-        /// Runs <paramref name="action"/> whenever <paramref name="source"/> reports a change of any of
-        /// <paramref name="propertyNames"/>.
+        /// Runs <paramref name="action"/> whenever a property along <paramref name="propertyPath"/>
+        /// changes: <paramref name="source"/> raises <c>propertyPath[0]</c> (the object at that
+        /// property is then listened to instead of the old one), the object at <c>propertyPath[0]</c>
+        /// raises <c>propertyPath[1]</c>, and so on. A null along the path ends it there; an empty
+        /// property name in an event counts as a change of all properties.
         /// </summary>
-        public void Register(INotifyPropertyChanged source, string[] propertyNames, Action action)
+        public void Register(INotifyPropertyChanged source, string[] propertyPath, Action action)
         {
             if (source == null)
                 throw new ArgumentNullException(nameof(source));
-            if (propertyNames == null || propertyNames.Length == 0)
-                throw new ArgumentNullException(nameof(propertyNames));
+            if (propertyPath == null || propertyPath.Length == 0)
+                throw new ArgumentNullException(nameof(propertyPath));
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
-
-            var names = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var name in propertyNames)
+            foreach (var name in propertyPath)
             {
                 if (string.IsNullOrEmpty(name))
-                    throw new ArgumentException("Property name expected!", nameof(propertyNames));
-                names.Add(name);
+                    throw new ArgumentException("Property name expected!", nameof(propertyPath));
             }
-
-            PropertyChangedEventHandler handler = (sender, e) =>
-            {
-                if (string.IsNullOrEmpty(e.PropertyName) || names.Contains(e.PropertyName))
-                    action();
-            };
 
             lock (syncLock)
             {
                 if (registrations == null)
                     throw new ObjectDisposedException(nameof(PropertyChangedActions));
 
-                source.PropertyChanged += handler;
-                registrations.Add(new Registration(source, handler));
+                var link = new PathLink(propertyPath, 0, action);
+                link.Attach(source);
+                registrations.Add(link);
             }
         }
 
         public void Dispose()
         {
-            List<Registration> old;
+            List<PathLink> old;
             lock (syncLock)
             {
                 old = registrations;
@@ -70,21 +65,71 @@ namespace Mechanical3.MVVM
 
             if (old != null)
             {
-                foreach (var registration in old)
-                    registration.Source.PropertyChanged -= registration.Handler;
+                foreach (var link in old)
+                    link.Detach();
             }
         }
 
-        private sealed class Registration
+        /// <summary>
+        /// Listens to one object of a property path for the change of one of its properties, and
+        /// hands the object at that property on to the link of the next name.
+        /// </summary>
+        private sealed class PathLink
         {
-            internal Registration(INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+            private readonly string[] path;
+            private readonly int index;
+            private readonly Action action;
+            private readonly PathLink next;
+            private INotifyPropertyChanged source;
+
+            internal PathLink(string[] path, int index, Action action)
             {
-                Source = source;
-                Handler = handler;
+                this.path = path;
+                this.index = index;
+                this.action = action;
+                if (index + 1 < path.Length)
+                    next = new PathLink(path, index + 1, action);
             }
 
-            internal INotifyPropertyChanged Source { get; }
-            internal PropertyChangedEventHandler Handler { get; }
+            internal void Attach(INotifyPropertyChanged newSource)
+            {
+                lock (this)
+                {
+                    source = newSource;
+                    if (source != null)
+                        source.PropertyChanged += OnPropertyChanged;
+                    next?.Attach(source?.GetType().GetProperty(path[index])?.GetValue(source) as INotifyPropertyChanged);
+                }
+            }
+
+            internal void Detach()
+            {
+                lock (this)
+                {
+                    if (source != null)
+                        source.PropertyChanged -= OnPropertyChanged;
+                    source = null;
+                    next?.Detach();
+                }
+            }
+
+            private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+            {
+                if (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != path[index])
+                    return;
+
+                lock (this)
+                {
+                    if (source == null)
+                        return; // detached meanwhile
+                    if (next != null)
+                    {
+                        next.Detach();
+                        next.Attach(source.GetType().GetProperty(path[index])?.GetValue(source) as INotifyPropertyChanged);
+                    }
+                }
+                action();
+            }
         }
     }
 }
