@@ -169,11 +169,15 @@ namespace CalvoRa.Tests.ErrorReport
 			{
 				ErrorReportDirectory.UploadUrl = server.Url;
 
-				var (success, error) = await ErrorReportDirectory.TrySaveAndSendAsync(CreateReport(), ReportsDir, CancellationToken.None);
+				var report = CreateReport();
+				var (success, error) = await ErrorReportDirectory.TrySaveAndSendAsync(report, ReportsDir, CancellationToken.None);
 
 				Assert.False(success);
 				Assert.NotNull(error);
+				// Closing the window saves the report again: it stays one file.
+				Assert.True(ErrorReportDirectory.TrySave(report, ReportsDir, out string again, out _));
 				var unsent = Directory.GetFiles(ReportsDir).Single();
+				Assert.Equal(unsent, again);
 
 				ErrorReportDirectory.BeginSendUnsentReports(ReportsDir);
 				var sentPath = Path.Combine(ReportsDir, ErrorReportDirectory.SentDirectoryName, Path.GetFileName(unsent));

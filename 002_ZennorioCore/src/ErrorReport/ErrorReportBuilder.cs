@@ -49,6 +49,11 @@ namespace Zennorio.ErrorReport
 		public InfoBuilder Info { get; }
 
 		/// <summary>
+		/// Where <see cref="ErrorReportDirectory.TrySave"/> saved this report; a report is saved once.
+		/// </summary>
+		internal string SavedFilePath { get; set; }
+
+		/// <summary>
 		/// Reads the file now (also while another process writes it) and stores it in the report
 		/// at <paramref name="internalFilePath"/> ('/' separated). Throws if the file can not be read.
 		/// </summary>

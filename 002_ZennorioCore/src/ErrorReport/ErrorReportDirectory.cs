@@ -30,7 +30,8 @@ namespace Zennorio.ErrorReport
 		public static Uri UploadUrl { get; set; }
 
 		/// <summary>
-		/// Saves the report into <paramref name="directoryPath"/> (created if missing).
+		/// Saves the report into <paramref name="directoryPath"/> (created if missing); a report
+		/// saved before is not saved again, its first file is returned.
 		/// Returns false and the exception instead of throwing.
 		/// </summary>
 		public static bool TrySave(ErrorReportBuilder builder, string directoryPath, out string filePath, out Exception exception)
@@ -42,6 +43,11 @@ namespace Zennorio.ErrorReport
 			{
 				if (builder == null)
 					throw new ArgumentNullException(nameof(builder));
+				if (builder.SavedFilePath != null)
+				{
+					filePath = builder.SavedFilePath;
+					return true;
+				}
 
 				Directory.CreateDirectory(directoryPath);
 				var fileName = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + "_" + Guid.NewGuid().ToString("N");
@@ -53,7 +59,7 @@ namespace Zennorio.ErrorReport
 
 				var path = Path.Combine(directoryPath, fileName + ReportFileExtension);
 				File.Move(tmpFilePath, path);
-				filePath = path;
+				filePath = builder.SavedFilePath = path;
 				return true;
 			}
 			catch (Exception e)

@@ -205,6 +205,8 @@ namespace CalvoRa {
 					_baseUrl += "/";
 				baseUrl = _baseUrl;
 			}
+			// Error reports go to the same service.
+			Zennorio.ErrorReport.ErrorReportDirectory.UploadUrl = new Uri(ToUrl("v1/upload"));
 			// The queue starts its background worker here, so every instance owns one long-running
 			// worker.
 			Queue = new ApiQueue(this);
