@@ -98,7 +98,7 @@ namespace Mechanical3.MVVM
                     source = newSource;
                     if (source != null)
                         source.PropertyChanged += OnPropertyChanged;
-                    next?.Attach(source?.GetType().GetProperty(path[index])?.GetValue(source) as INotifyPropertyChanged);
+                    next?.Attach(ValueAtName());
                 }
             }
 
@@ -113,6 +113,14 @@ namespace Mechanical3.MVVM
                 }
             }
 
+            /// <summary>
+            /// The object at this link's property of the current source, read by reflection.
+            /// </summary>
+            private INotifyPropertyChanged ValueAtName()
+            {
+                return source?.GetType().GetProperty(path[index])?.GetValue(source) as INotifyPropertyChanged;
+            }
+
             private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 if (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != path[index])
@@ -125,7 +133,7 @@ namespace Mechanical3.MVVM
                     if (next != null)
                     {
                         next.Detach();
-                        next.Attach(source.GetType().GetProperty(path[index])?.GetValue(source) as INotifyPropertyChanged);
+                        next.Attach(ValueAtName());
                     }
                 }
                 action();
