@@ -74,7 +74,7 @@ namespace Zennorio.Core
 					procStartInfo.RedirectStandardInput = true;
 				}
 				// Both output pipes are redirected; stdout is drained line by line in Run() and
-				// stderr only after exit.
+				// stderr concurrently in the background.
 				procStartInfo.RedirectStandardOutput = true;
 				procStartInfo.RedirectStandardError = true;
 				procStartInfo.CreateNoWindow = true;
@@ -119,6 +119,7 @@ namespace Zennorio.Core
 
 				using (proc)
 				{
+					var stderrTask = proc.StandardError.ReadToEndAsync();
 					string line;
 					for (; ; )
 					{
@@ -147,9 +148,9 @@ namespace Zennorio.Core
 					proc.WaitForExit();
 					string stdout = strBuilder.ToString() + proc.StandardOutput.ReadToEnd();
 
-					// Stderr is read only after stdout ends. A child that fills the stderr pipe
-					// first can block both sides.
-					string stderr = proc.StandardError.ReadToEnd();
+					// Stderr is drained concurrently with stdout, so a child filling the stderr
+					// pipe cannot block.
+					string stderr = stderrTask.GetAwaiter().GetResult();
 
 					lock (this.syncLock)
 					{

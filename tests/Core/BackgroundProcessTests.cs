@@ -33,6 +33,12 @@ namespace CalvoRa.Tests.Core
 			Assert.Equal("/bin/sh", parsed.Start.ExecutableFilePath);
 			Assert.Equal(3, parsed.End.ExitCode);
 			Assert.Equal(DateTimeKind.Utc, parsed.End.EndTime.Kind);
+
+			// A child that fills the stderr pipe before it closes its stdout still ends.
+			var noisy = await BackgroundProcess.StartAsync("/bin/sh", false, null, "-c \"head -c 200000 /dev/zero 1>&2; echo done\"");
+			await noisy.Task.WaitAsync(TimeSpan.FromSeconds(30));
+			Assert.Equal("done", noisy.End.Value.StandardOutput.Trim());
+			Assert.Equal(200000, noisy.End.Value.StandardError.Length);
 		}
 
 		[Fact]
