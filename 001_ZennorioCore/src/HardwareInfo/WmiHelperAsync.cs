@@ -126,7 +126,14 @@ namespace Zennorio.Core.HardwareInfo
          private void OnCompleted(object sender, CompletedEventArgs obj)
          {
             // make sure all waiting threads receive notifications
-            cts.Cancel();
+            try
+            {
+               cts.Cancel();
+            }
+            catch (System.ObjectDisposedException)
+            {
+               // already released, nothing is waiting any more
+            }
          }
 
          internal Result GetResult()
