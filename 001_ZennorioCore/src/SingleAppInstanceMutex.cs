@@ -28,7 +28,15 @@ namespace Zennorio.Core
 			this.mutex = new Mutex(initiallyOwned: false, name: id);
 			// A zero timeout checks ownership without waiting; true means this instance got the
 			// mutex first.
-			this.noOtherInstanceDetected = this.mutex.WaitOne(timeout: TimeSpan.Zero, exitContext: true); // (true!)
+			try
+			{
+				this.noOtherInstanceDetected = this.mutex.WaitOne(timeout: TimeSpan.Zero, exitContext: true); // (true!)
+			}
+			catch (AbandonedMutexException)
+			{
+				// The previous owner exited without releasing the mutex; this instance now owns it.
+				this.noOtherInstanceDetected = true;
+			}
 		}
 
 		public void Dispose()
