@@ -25,9 +25,9 @@ namespace Zennorio.Core.Api
     /// default order.
     /// </summary>
     [JsonProperty(ApiJson.PropertyName.ProtocolMajor, Required = Required.Always, Order = -5)]
-    public int ProtocolMajor { get; }
+    public int ProtocolMajor { get; private set; }
     [JsonProperty(ApiJson.PropertyName.ProtocolMinor, Required = Required.Always, Order = -4)]
-    public int ProtocolMinor { get; }
+    public int ProtocolMinor { get; private set; }
   }
 
   /// <summary>

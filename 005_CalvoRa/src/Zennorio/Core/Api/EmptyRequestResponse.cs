@@ -13,9 +13,9 @@ namespace Zennorio.Core.Api {
 		}
 
 		[JsonProperty(ApiJson.PropertyName.ProtocolMajor, Required = Required.Always, Order = -5)]
-		public int ProtocolMajor { get; }
+		public int ProtocolMajor { get; private set; }
 
 		[JsonProperty(ApiJson.PropertyName.ProtocolMinor, Required = Required.Always, Order = -4)]
-		public int ProtocolMinor { get; }
+		public int ProtocolMinor { get; private set; }
 	}
 }
