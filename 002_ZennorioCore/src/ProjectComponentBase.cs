@@ -536,7 +536,10 @@ namespace Zennorio.Core
                     // Relies on changes and changedInfos sharing one order, which Select
                     // preserves.
                     for (int i = 0; i < changes.Length; i++)
+                    {
+                        RemovePendingChange(changedInfos[i].RelativeZipPath);
                         changesByRelativePath.Add(changedInfos[i].RelativeZipPath, changes[i]);
+                    }
                 }
             }
 
