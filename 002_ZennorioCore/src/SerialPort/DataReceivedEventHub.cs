@@ -165,9 +165,10 @@ namespace Zennorio.Core.SerialPort
         {
             if (eventHandler == null)
                 throw new ArgumentNullException("eventHandler");
-            // AddOrGetHub is called here without syncLock, so subscribing can run at the same time
+            // AddOrGetHub is called here under syncLock, so subscribing does not run at the same time
             // as Add or Remove.
-            this.AddOrGetHub<TData>().DataReceived += eventHandler;
+            lock (this.syncLock)
+                this.AddOrGetHub<TData>().DataReceived += eventHandler;
         }
 
         /// <summary>
@@ -177,7 +178,8 @@ namespace Zennorio.Core.SerialPort
         {
             if (eventHandler == null)
                 throw new ArgumentNullException("eventHandler");
-            this.AddOrGetHub<TData>().DataReceived -= eventHandler;
+            lock (this.syncLock)
+                this.AddOrGetHub<TData>().DataReceived -= eventHandler;
         }
 
         /// <summary>
