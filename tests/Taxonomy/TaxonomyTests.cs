@@ -68,6 +68,12 @@ namespace CalvoRa.Tests.Taxonomy
 			Assert.Contains(errors, e => e.RecordNumber == 5 && e.ColumnNumber == 4 && e.ShortDescription.StartsWith("Failed to parse constant"));
 			Assert.Contains(errors, e => e.ShortDescription.StartsWith("Parent not found") && e.ShortDescription.Contains("id: 3;"));
 			Assert.Equal(4, errors.Count);
+
+			// A repeated ID and a table without rows are errors too, not a lost row or an exception.
+			const string header = "ID,Parent ID,Latin,en-US,Density (kg/m3)\n";
+			var duplicate = CoreTaxonomy.TaxonomyDatabase.LoadFrom(CsvHelperFactory.Default, new StringReader(header + "0,-1,Quercus,oak,\n0,-1,Fagus,beech,\n"));
+			Assert.Contains(duplicate.WarningsAndErrors, e => !e.IsWarning && e.ShortDescription.StartsWith("Duplicate ID found: 0"));
+			Assert.True(CoreTaxonomy.TaxonomyDatabase.LoadFrom(CsvHelperFactory.Default, new StringReader(header)).HasError);
 		}
 	}
 }

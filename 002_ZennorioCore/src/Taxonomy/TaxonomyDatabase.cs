@@ -170,6 +170,11 @@ namespace Zennorio.Core.Taxonomy
 					csvEntries.Add(new CsvEntry(id, parentID, latin, isValidTranslation ? CreateCopy(translationsNative) : translationsFriendly, CreateCopy(constantsEntry)));
 				}
 
+				errorDB.ForEachDuplicate(csvEntries.Select(e => e.ID), duplicateID =>
+				{
+					errorDB.errors.Add(new TaxonomyError(String.Format(CultureInfo.InvariantCulture, "Duplicate ID found: {0}!", duplicateID)));
+				});
+
 				var id2Node = new Dictionary<int, TaxonomyGraphNode>();
 
 				// Parents may appear after their children in the file, so passes repeat until
@@ -183,8 +188,8 @@ namespace Zennorio.Core.Taxonomy
 					anyAdded = false;
 					foreach(CsvEntry csvEntry in csvEntries)
 					{
-						// A duplicate ID is dropped silently here: only the first row with that ID
-						// becomes a node.
+						// A row whose ID is already placed is skipped here; duplicate IDs are
+						// reported above, and only the first row with that ID becomes a node.
 						if(id2Node.ContainsKey(csvEntry.ID))
 							continue;
 
@@ -227,8 +232,14 @@ namespace Zennorio.Core.Taxonomy
 						roots.Add(node);
 				}
 
-				// The constructor rejects empty roots, so a file with only a header row, or whose
-				// rows all failed, throws here instead of returning a database with errors.
+				// The constructor rejects empty roots, translations or constants, so a file with only a
+				// header row, only the three required columns, or whose rows all failed, returns the
+				// database with errors instead.
+				if(roots.Count == 0 || translations.Count == 0 || constantNames.Count == 0)
+				{
+					errorDB.errors.Add(new TaxonomyError("No valid records, translation columns or constant columns found!"));
+					return errorDB;
+				}
 				var db = new TaxonomyDatabase(csvFactory, roots, constantNames, translations);
 				db.errors.AddRange(errorDB.errors);
 				// Validation runs only on a tree that loaded without fatal errors;
