@@ -102,8 +102,10 @@ namespace CalvoRa.Model.Common.FileFormats
 			StringBuilder result = new StringBuilder();
 			result.Append("index" + SEPARATOR + "dolesmero X" + SEPARATOR + "dolesmero Y" + SEPARATOR + "nyulasmero 1" + SEPARATOR + "nyulasmero 2");
 			result.Append(NEWLINE);
+			int index = -1;
 			foreach (InclinometerElastometerData entry in data)
 			{
+				index++;
 				// Skipping invalid records means row count no longer equals record count, so a
 				// row's position cannot be mapped back to a timestamp.
 				if (!entry.IsValid)
@@ -111,6 +113,8 @@ namespace CalvoRa.Model.Common.FileFormats
 					continue;
 				// "R" keeps round-trip precision and the invariant culture keeps '.' as the
 				// decimal mark, which matters because ';' is the separator.
+				result.Append(index.ToString(CultureInfo.InvariantCulture));
+				result.Append(SEPARATOR);
 				result.Append(entry.InclinometerX.ToString("R", CultureInfo.InvariantCulture));
 				result.Append(SEPARATOR);
 				result.Append(entry.InclinometerY.ToString("R", CultureInfo.InvariantCulture));
