@@ -163,7 +163,7 @@ namespace CalvoRa.Model.Common.WebAPI
 						double? latitude = null;
 						double? longitude = null;
 						// Walks property tokens until EndObject; names other than latitude and
-						// longitude are skipped, but their values are not read past.
+						// longitude are skipped along with their values.
 						for (; ; )
 						{
 							if (!reader.Read())
@@ -191,6 +191,10 @@ namespace CalvoRa.Model.Common.WebAPI
 								else if (string.Equals(value, NullableGpsCoordinateConverter.LongitudePropertyName, StringComparison.Ordinal))
 								{
 									longitude = reader.ReadAsDouble();
+								}
+								else
+								{
+									reader.Skip();
 								}
 							}
 						}
