@@ -233,9 +233,9 @@ namespace CalvoRa.Model.Server
         {
             if(this.list.Count == 0)
                 throw new InvalidOperationException("Can not create boxplot from empty collection!");
-            // Results stay cached until Add clears IsReady, so a second call with a different
-            // adjusted flag returns the earlier result unchanged.
-            if(this.IsReady)
+            // Results stay cached until Add clears IsReady or a different adjusted flag is
+            // requested.
+            if(this.IsReady && this.isAdjusted == adjusted)
                 return;
 
             // Sorting the stored pairs in place is required because the SortedArrayStatistics
