@@ -517,7 +517,7 @@ namespace CalvoRa.ViewModels
 
             SaveAsCommand = new DelegateCommand(async () => await this.OnSaveAsClickedAsync(), CanClickSaveOrSaveAs);
 
-            this.propertyChangedActions.Register(this, nameof(CurrentView), () => this.SaveCommand.RaiseCanExecuteChanged());
+            this.propertyChangedActions.Register(this, nameof(CurrentView), () => this.SaveAsCommand.RaiseCanExecuteChanged());
 
             this.propertyChangedActions.Register(this, new string[]
             {
