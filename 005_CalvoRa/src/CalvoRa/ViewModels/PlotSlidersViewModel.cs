@@ -178,7 +178,7 @@ namespace CalvoRa.ViewModels
 
             set
             {
-                var clampedValue = Clamp(value, SliderMinimum, SliderMaximum);
+                var clampedValue = Clamp(value, SliderMinimum, SliderMaximum - SliderIncrement);
                 var changed = _rangeMinSlider != clampedValue;
                 if (changed)
                 {
@@ -222,7 +222,7 @@ namespace CalvoRa.ViewModels
 
             set
             {
-                var clampedValue = Clamp(value, SliderMinimum, SliderMaximum);
+                var clampedValue = Clamp(value, SliderMinimum + SliderIncrement, SliderMaximum);
                 var changed = _rangeMaxSlider != clampedValue;
                 if (changed)
                 {
