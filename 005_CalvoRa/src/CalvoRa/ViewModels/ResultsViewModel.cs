@@ -257,6 +257,7 @@ namespace CalvoRa.ViewModels
             // Update appearance
             propertyChanged.Register(this, nameof(ModelResult), () => RaisePropertyChanged(nameof(CriticalWindPressureString)));
             propertyChanged.Register(this, nameof(ModelResult), () => RaisePropertyChanged(nameof(CriticalWindSpeedString)));
+            propertyChanged.Register(this, nameof(ModelResult), () => RaisePropertyChanged(nameof(CorrelationCoefficient)));
             // Plots are rebuilt on every ModelResult change. This also runs when a language change
             // raises ModelResult, so axis and legend texts are re-translated.
             propertyChanged.Register(this, nameof(ModelResult), UpdatePlotModels);
