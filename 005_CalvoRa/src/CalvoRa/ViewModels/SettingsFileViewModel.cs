@@ -257,11 +257,15 @@ namespace CalvoRa.ViewModels
                         new JProperty("isRalriVio", IsRalriVio),
                         new JProperty("ralriVioCalibrationCoefficient1", RalriVioC1),
                         new JProperty("ralriVioCalibrationCoefficient2", RalriVioC2),
-                        new JProperty("window", (MainWindowRect ?? GetFirstRunMainWindowRect(mainVM.MainWindow)).ToJSON()),
                         new JProperty("autoDetectAnemometer", AutoDetectAnemometer),
                         new JProperty("showCorruptFileWarningMsgBox", ShowCorruptFileWarningMessageBox),
                         new JProperty("compassDuration", CompassDuration.TotalSeconds)
                     );
+                    WindowRect windowRect = MainWindowRect ?? GetFirstRunMainWindowRect(mainVM.MainWindow);
+                    if (windowRect != null)
+                    {
+                        obj.Add(new JProperty("window", windowRect.ToJSON()));
+                    }
                     obj.WriteTo(writer);
                 }
 
