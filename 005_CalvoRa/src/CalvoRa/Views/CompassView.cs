@@ -319,7 +319,7 @@ namespace CalvoRa.Views
 
 		/// <summary>
 		/// A point whose coordinate equals SelectedRangeMaxLength lands on the circle. Positive Y
-		/// plots below the centre because screen Y grows downward.
+		/// plots above the centre, so its screen offset is subtracted because screen Y grows downward.
 		/// </summary>
 		private void DrawPoints(DrawingContext drawingContext, CalvoRa.ViewModels.CompassViewModel vm, double radius, Point circleCenter)
 		{
@@ -328,7 +328,7 @@ namespace CalvoRa.Views
 			{
 				pointsPx.Add(new Point(
 					circleCenter.X + (pt.X * radius / vm.SelectedRangeMaxLength),
-					circleCenter.Y + (pt.Y * radius / vm.SelectedRangeMaxLength)));
+					circleCenter.Y - (pt.Y * radius / vm.SelectedRangeMaxLength)));
 			}
 			// Segment i joins points i-1 and i, so fewer than two points draw nothing.
 			for (int i = 1; i < pointsPx.Count; ++i)
