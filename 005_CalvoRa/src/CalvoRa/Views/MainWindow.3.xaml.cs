@@ -150,7 +150,7 @@ namespace CalvoRa.Views
 
             // Blocks on the async save. A false result, such as a cancel, keeps the app open by
             // clearing CanBeginClose.
-            if (!vm.TrySaveProjectChangesAsync(enableCancel: true).Result)
+            if (vm.NotNullReference() && !vm.TrySaveProjectChangesAsync(enableCancel: true).Result)
                 evnt.CanBeginClose = false;
         }
 
