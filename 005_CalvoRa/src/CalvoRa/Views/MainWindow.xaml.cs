@@ -148,7 +148,7 @@ namespace CalvoRa.Views
 
 			// This blocks on the save so a refused or failed save can veto the close before it
 			// begins.
-			if (mainVM.TrySaveProjectChangesAsync(true).Result == false)
+			if (mainVM.NotNullReference() && mainVM.TrySaveProjectChangesAsync(true).Result == false)
 			{
 				// Save failed or dialog was aborted: reject quit!
 				evnt.CanBeginClose = false;
