@@ -48,7 +48,7 @@ namespace Zennorio.Core {
         ) {
             return await Task.Run(() => {
                 if (killExistingInstances) {
-                    // This kills every process whose file name matches, whatever its directory.
+                    // This kills every process running from the same executable path.
                     Kill(Path.GetFullPath(executablePath));
                 }
                 var start = new StartInfo(executablePath, workingDirectoryPath, arguments, stdin, default(DateTime?));
@@ -89,6 +89,7 @@ namespace Zennorio.Core {
             try {
                 var stdout = new System.Text.StringBuilder();
                 using (proc) {
+                    var stderrTask = proc.StandardError.ReadToEndAsync();
                     string line;
                     while (true) {
                         try {
@@ -101,10 +102,10 @@ namespace Zennorio.Core {
                         stdout.AppendLine(line);
                     }
                     proc.WaitForExit();
-                    // Any output not yet read by the loop is appended. stderr is read only after
-                    // exit, so a child that fills the stderr pipe can block before it exits.
+                    // Any output not yet read by the loop is appended. stderr is read concurrently
+                    // from the start, so a full stderr pipe does not block the child.
                     var stdoutRest = stdout.ToString() + proc.StandardOutput.ReadToEnd();
-                    var stderr = proc.StandardError.ReadToEnd();
+                    var stderr = stderrTask.Result;
                     lock (this.syncLock) {
                         // killed is read under the lock, so it reflects any Kill that set it
                         // before this point. A killed process records a null exit code, as EndInfo
@@ -178,14 +179,18 @@ namespace Zennorio.Core {
         /// Kills all processes with the specified executable path. Ignores case.
         /// </summary>
         public static void Kill(string executablePath) {
-            // Only the file name without extension is used to find processes. For example,
-            // C:\a\tool.exe also matches a running D:\b\tool.exe.
+            // Processes are found by file name without extension, then matched on their full
+            // executable path. For example, C:\a\tool.exe does not match a running D:\b\tool.exe.
             if (!Path.IsPathRooted(executablePath)) {
                 throw new ArgumentException("Full path required! (" + executablePath + ")");
             }
             foreach (var proc in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executablePath))) {
-                proc.Kill();
-                proc.WaitForExit();
+                string procPath = null;
+                try { procPath = proc.MainModule?.FileName; } catch { }
+                if (string.Equals(procPath, executablePath, StringComparison.OrdinalIgnoreCase)) {
+                    proc.Kill();
+                    proc.WaitForExit();
+                }
                 proc.Dispose();
             }
         }
@@ -256,13 +261,13 @@ namespace Zennorio.Core {
             /// <summary>
             /// With discardCommonPrefix, the shared leading characters of both parent folders are
             /// removed, ignoring case. For example, C:\x\bin\a.exe and C:\x\data give bin\a.exe and
-            /// data. A null working directory throws here.
+            /// data. With a null working directory no prefix is removed.
             /// </summary>
             public JObject ToJSON(bool discardCommonPrefix) {
                 string execPath = this.ExecutableFilePath;
                 string dirPath  = this.WorkingDirectoryPath;
 
-                if (discardCommonPrefix) {
+                if (discardCommonPrefix && dirPath != null) {
                     var maxPref = Math.Min(
                         execPath.Length - Path.GetFileName(execPath).Length,
                         dirPath.Length  - Path.GetFileName(dirPath).Length
