@@ -706,6 +706,7 @@ namespace Zennorio.Core
                     {
                         // dataFileInfos was built from fileChanges in the same order, so index i
                         // pairs each change with its path.
+                        RemovePendingChange(dataFileInfos[i].RelativeZipPath);
                         changesByRelativePath.Add(dataFileInfos[i].RelativeZipPath, fileChanges[i]);
                     }
                 }
