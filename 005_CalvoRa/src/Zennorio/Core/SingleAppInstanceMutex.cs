@@ -26,7 +26,15 @@ namespace Zennorio.Core
             mutex = new Mutex(false, id);
             // A zero timeout returns at once; true means this process owns the mutex and no other
             // copy holds it. An abandoned mutex raises AbandonedMutexException here.
-            noOtherInstanceDetected = mutex.WaitOne(TimeSpan.Zero, true);
+            try
+            {
+                noOtherInstanceDetected = mutex.WaitOne(TimeSpan.Zero, true);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The wait still grants ownership of an abandoned mutex.
+                noOtherInstanceDetected = true;
+            }
         }
 
         /// <summary>
