@@ -390,6 +390,11 @@ namespace Zennorio.Core.Taxonomy
                     csvEntries.Add(new CsvEntry(id, parentID, latin, containsAtLeastOneTranslation ? CreateCopy(translations) : translationsAllNUll, CreateCopy(constants)));
                 }
 
+                errorDB.ForEachDuplicate(csvEntries.Select(e => e.ID), duplicateID =>
+                {
+                    errorDB.errors.Add(new TaxonomyError(string.Format(CultureInfo.InvariantCulture, "Duplicate ID found: {0}!", duplicateID)));
+                });
+
                 // Build database hierarchy
                 var addedIds = new Dictionary<int, TaxonomyGraphNode>();
 
@@ -405,8 +410,8 @@ namespace Zennorio.Core.Taxonomy
 
                     foreach (var entry in csvEntries)
                     {
-                        // A later row with an ID that is already linked is skipped without an
-                        // error. Only the first row for each ID reaches the tree.
+                        // A later row with an ID that is already linked is skipped here; duplicate
+                        // IDs are reported above. Only the first row for each ID reaches the tree.
                         if (addedIds.ContainsKey(entry.ID))
                         {
                             continue;
@@ -456,6 +461,12 @@ namespace Zennorio.Core.Taxonomy
                 }
 
                 // Return result
+                if (roots.Count == 0 || cultures.Count == 0 || constantNames.Count == 0)
+                {
+                    errorDB.errors.Add(new TaxonomyError("The file has no valid records, translation columns or constant columns!"));
+                    return errorDB;
+                }
+
                 var result = new TaxonomyDatabase(csvFactory, roots, constantNames, cultures);
                 // Parse errors are carried over. Validation only runs when none is fatal, because
                 // ValidateDatabase throws on an existing error.
