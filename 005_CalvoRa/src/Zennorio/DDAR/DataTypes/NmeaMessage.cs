@@ -48,15 +48,14 @@ namespace Zennorio.DDAR.DataTypes
 
         /// <summary>
         /// Rejects fix times whose UTC year is later than CurrentUtcYear. RMC years are mapped to
-        /// 2000 + yy, so this filters out dates in the future.
+        /// 2000 + yy, so this filters out dates in the future. A default fix time means no date was present.
         /// </summary>
-        private static Boolean IsValidTime(DateTimeOffset time) => time.UtcDateTime.Year <= CurrentUtcYear;
+        private static Boolean IsValidTime(DateTimeOffset time) => time != default(DateTimeOffset) && time.UtcDateTime.Year <= CurrentUtcYear;
 
         /// <summary>
-        /// Read once when the type is initialized, so a long-running process keeps comparing
-        /// against the year it started in.
+        /// Read on every check, so a process running across New Year accepts fixes of the new year.
         /// </summary>
-        private static readonly Int32 CurrentUtcYear = DateTime.UtcNow.Year;
+        private static Int32 CurrentUtcYear => DateTime.UtcNow.Year;
 
         /// <summary>
         /// Takes a textual NMEA bytes and returns the Time and Lat/Lon if parseable
