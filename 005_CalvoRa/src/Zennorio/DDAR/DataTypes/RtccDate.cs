@@ -5,7 +5,7 @@ using System.Linq;
 namespace Zennorio.DDAR.DataTypes
 {
     /// <summary>
-    /// BCD date packed in a UInt32: weekday in bits 0-1, day in bits 8-13, month in bits 16-20,
+    /// BCD date packed in a UInt32: weekday in bits 0-2, day in bits 8-13, month in bits 16-20,
     /// year in bits 24-31. IsValid also requires day 1-31 and month 1-12.
     /// </summary>
     public readonly struct RtccDate
@@ -22,9 +22,9 @@ namespace Zennorio.DDAR.DataTypes
         #region Weekday
 
         /// <summary>
-        /// Only two bits are kept, so the weekday can be 0 to 3.
+        /// Only three bits are kept, so the weekday can be 0 to 7.
         /// </summary>
-        private Boolean TryParseWeekday(out Int32 result) => BCD.TryConvertToDecimal((Byte)((RawValue >> 00) & 0b00000011), out result);
+        private Boolean TryParseWeekday(out Int32 result) => BCD.TryConvertToDecimal((Byte)((RawValue >> 00) & 0b00000111), out result);
 
         /// <summary>Gets the day of the week.</summary>
         /// <value>The day of the week.</value>
