@@ -68,9 +68,9 @@ namespace Zennorio.DDAR.PakFormat
 
             var newMsgpackEntry = new MsgpackEntry(newTick, origMsgpackEntry.Tag, origMsgpackEntry.Data);
 
-            // newTick - origTick is uint arithmetic, so a new tick below the original wraps to a
-            // huge positive offset instead of a negative one.
-            var timeStampOffset = TimeSpan.FromMilliseconds(newTick - origTick);
+            // The difference is taken as long, so a new tick below the original gives a negative
+            // offset.
+            var timeStampOffset = TimeSpan.FromMilliseconds((long)newTick - (long)origTick);
 
             ParsedEntryData? newParsedEntry = ParsedEntry.Value.WithTimestamp(ParsedEntry.Value.Timestamp + timeStampOffset);
 
