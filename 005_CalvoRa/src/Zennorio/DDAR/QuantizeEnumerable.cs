@@ -163,7 +163,8 @@ namespace Zennorio.DDAR
                 var quantizationId = getQuantizationId(item);
 
                 // Special input handling to support the GenericFrame type as well.
-                bool isMeasurementTag = PakTag.IsMeasurementTag(quantizationId.Tag, quantizationId.GenericFrameType12);
+                bool isMeasurementTag = (quantizationId == QuantizationId.None && intervals?.ContainsKey(QuantizationId.None) == true) ||
+                    PakTag.IsMeasurementTag(quantizationId.Tag, quantizationId.GenericFrameType12);
                 // Non-measurement items pass through in input order, interleaved with the
                 // quantized ones.
                 if (!isMeasurementTag)
