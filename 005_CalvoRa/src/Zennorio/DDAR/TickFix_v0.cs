@@ -195,10 +195,10 @@ namespace Zennorio.DDAR
             uint lastTick = lastEntry.MsgpackEntry!.Value.TickInMs;
             uint currentTick = newEntry.MsgpackEntry!.Value.TickInMs - tickCorrection;
 
-            // The subtraction is unsigned. A tick below the previous one also wraps to a large
-            // difference and adds a correction. Example: last 1000, new 290000, correction 0. The
+            // The subtraction is unsigned, so only a tick above the previous one can add a
+            // correction. Example: last 1000, new 290000, correction 0. The
             // difference 289000 crosses the threshold, so the result is 290000 - 286331 = 3669.
-            if (currentTick - lastTick >= TickOverflowCorrection)
+            if (currentTick > lastTick && currentTick - lastTick >= TickOverflowCorrection)
             {
                 // A jump this large is treated as an overflow of the tick counter, so the excess ticks are removed.
                 tickCorrection += TickOverflowCorrection;
