@@ -317,20 +317,26 @@ namespace Zennorio.Updater2.WPF
 		private static readonly object syncLock = new object();
 		private static bool rawJsonSet = false;
 		private static string rawJsonString = null;
+		private static int rawJsonGeneration = 0;
+		private static readonly object downloadLock = new object();
 
-		private static void ClearRawJsonString()
+		private static int ClearRawJsonString()
 		{
 			lock (syncLock)
 			{
 				rawJsonSet = false;
 				rawJsonString = null;
+				return ++rawJsonGeneration;
 			}
 		}
 
-		private static void SetRawJson(string rawJson)
+		private static void SetRawJson(int generation, string rawJson)
 		{
 			lock (syncLock)
 			{
+				// A late result of a download started before the last clear is dropped.
+				if (generation != rawJsonGeneration)
+					return;
 				rawJsonSet = true;
 				rawJsonString = rawJson;
 			}
@@ -403,24 +409,27 @@ namespace Zennorio.Updater2.WPF
 		// NOTE: Throws exception on error
 		private static JObject DownloadJObject(string url)
 		{
-			DownloadJsonInBackground(url);
-
-			Stopwatch timeoutThing = Stopwatch.StartNew();
 			string jsonString;
-			while (true)
+			lock (downloadLock)
 			{
-				if (timeoutThing.Elapsed > DefaultTimeout)
-				{
-					throw new TimeoutException("Timeout while downloading json.");
-				}
+				DownloadJsonInBackground(url);
 
-				if (IsRawJsonSet(out jsonString))
+				Stopwatch timeoutThing = Stopwatch.StartNew();
+				while (true)
 				{
-					// We have the string
-					break;
-				}
+					if (timeoutThing.Elapsed > DefaultTimeout)
+					{
+						throw new TimeoutException("Timeout while downloading json.");
+					}
 
-				Thread.Sleep(100);
+					if (IsRawJsonSet(out jsonString))
+					{
+						// We have the string
+						break;
+					}
+
+					Thread.Sleep(100);
+				}
 			}
 
 			if (string.IsNullOrEmpty(jsonString))
@@ -445,7 +454,7 @@ namespace Zennorio.Updater2.WPF
 
 		private static void DownloadJsonInBackground(string url)
 		{
-			ClearRawJsonString();
+			int generation = ClearRawJsonString();
 
 			Task.Factory.StartNew(() =>
 			{
@@ -453,12 +462,12 @@ namespace Zennorio.Updater2.WPF
 				{
 					string json = DownloadString(url);
 
-					SetRawJson(json);
+					SetRawJson(generation, json);
 				}
 				catch (Exception ex)
 				{
 					ZennorioUtils.RaiseSilentErrorLog("Failed to download json file!", ex);
-					SetRawJson(null);
+					SetRawJson(generation, null);
 				}
 			});
 		}
