@@ -20,10 +20,10 @@ namespace Zennorio.Updater2.WPF.View
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)
 		{
-			// Sizes the active window, which is taken to be the updater window hosting this view.
-			var window = UpdateFoundMessageView.GetCurrentWindow();
+			// Sizes the updater window hosting this view.
+			var window = Window.GetWindow(this);
 
-			// In the designer or with no active window there is nothing to resize, so the view
+			// In the designer or with no hosting window there is nothing to resize, so the view
 			// keeps whatever size it is given.
 			if (UpdaterWindow.IsInDesigner || window == null)
 			{

@@ -44,7 +44,7 @@ namespace Zennorio.Updater2.WPF.View
 			// A null document or block list counts as no changelog, giving the smaller size.
 			bool textBoxVisible = this.changelogRichTextBox.Document?.Blocks?.Count > 0;
 
-			Window window = GetCurrentWindow();
+			Window window = Window.GetWindow(this);
 
 			if (window == null)
 			{

@@ -15,7 +15,7 @@ namespace Zennorio.Updater2.WPF.View
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            var window = UpdateFoundMessageView.GetCurrentWindow();
+            var window = Window.GetWindow(this);
 
             // don't change values while in a designer
             if (UpdaterWindow.IsInDesigner)

@@ -19,7 +19,7 @@ namespace Zennorio.Updater2.WPF.View
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // Resizes once the control is loaded, because calls made before that may find no
-            // active window to resize.
+            // window holding this view to resize.
             this.UpdateFormSize();
         }
         internal static Window GetCurrentWindow()
@@ -38,9 +38,9 @@ namespace Zennorio.Updater2.WPF.View
             // smaller size.
             bool showText = (changelogRichTextBox.Document?.Blocks?.Count ?? 0) > 0;
 
-            // The window is taken as the last active one; if none is active, the size is left as
+            // The window is the one holding this view; if there is none yet, the size is left as
             // it is.
-            Window thisWindow = UpdateFoundMessageView.GetCurrentWindow();
+            Window thisWindow = Window.GetWindow(this);
             if (thisWindow == null)
                 return;
             System.Windows.Size size = (
