@@ -424,6 +424,9 @@ namespace Zennorio.Updater2.WPF.View
                 if (windowHandles != null && windowHandles.Count > 0)
                     break;
 
+                if (startedProcess.HasExited)
+                    break;
+
                 Thread.Sleep(1000);
             }
             return startedProcess;
