@@ -75,7 +75,18 @@ namespace Zennorio.Updater2.WPF.View
         public void CloseWindow()
         {
             AllowWindowClose = true;
-            WpfUtils.TryBeginInvokeIfRequired(() => { window.DialogResult = DialogResult; }, DispatcherPriority.Background);
+            WpfUtils.TryBeginInvokeIfRequired(() =>
+            {
+                var result = DialogResult;
+                if (result == null)
+                {
+                    window.Close();
+                }
+                else
+                {
+                    window.DialogResult = result;
+                }
+            }, DispatcherPriority.Background);
         }
 
         internal static bool? Convert(UpdateResult result)
