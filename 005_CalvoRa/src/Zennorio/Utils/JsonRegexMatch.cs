@@ -214,10 +214,9 @@ namespace Zennorio.Utils
                 {
                     string pattern = Pattern ?? string.Empty;
                     // The pattern is anchored so it must match the whole value; for example "12"
-                    // does not match "A123", but "A1.*" does. Patterns already anchored are left
-                    // unchanged.
-                    if (!pattern.StartsWith("^", StringComparison.Ordinal)) pattern = "^" + pattern;
-                    if (!pattern.EndsWith("$", StringComparison.Ordinal)) pattern = pattern + "$";
+                    // does not match "A123", but "A1.*" does. The pattern is grouped first, so
+                    // every alternative is anchored; patterns already anchored still match alike.
+                    pattern = "^(?:" + pattern + ")$";
                     // Singleline lets "." match line breaks, so a multi-line value can still match
                     // the whole-value anchors.
                     return Regex.IsMatch(input ?? string.Empty, pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant);
