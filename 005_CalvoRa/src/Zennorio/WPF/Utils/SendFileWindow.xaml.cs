@@ -90,6 +90,8 @@ namespace Zennorio.WPF.Utils
 					catch( Exception ex )
 					{
 						ZennorioUtils.RaiseSilentErrorLog( "Unhandled exception caught while sending file! (work)", ex );
+						// A failed work is treated as aborted: the completion step closes the window.
+						sendWindow.cts.Cancel();
 					}
 				} );
 
@@ -210,6 +212,8 @@ namespace Zennorio.WPF.Utils
 		{
 			// Any later progress or completion callback becomes a no-op.
 			this.isWindowClosed = true;
+			// Closing the window cancels work that is still running.
+			this.cts.Cancel();
 		}
 
 	}
