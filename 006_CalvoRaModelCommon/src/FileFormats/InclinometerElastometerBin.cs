@@ -539,13 +539,17 @@ namespace CalvoRa.Model.Common.FileFormats
             stringBuilder.Append( "index;dolesmero X;dolesmero Y;nyulasmero 1;nyulasmero 2" );
             stringBuilder.Append( "\r\n" ); // CRLF
 
+            int index = -1;
             foreach( var item in data )
             {
+                ++index;
                 // Records failing the header, range or checksum test are left out of the CSV with
                 // no placeholder row.
                 if( !item.IsValid )
                     continue;
 
+                stringBuilder.Append( index.ToString( CultureInfo.InvariantCulture ) );
+                stringBuilder.Append( ';' );
                 stringBuilder.Append( item.InclinometerX.ToString( "R", CultureInfo.InvariantCulture ) );
                 stringBuilder.Append( ';' );
                 stringBuilder.Append( item.InclinometerY.ToString( "R", CultureInfo.InvariantCulture ) );
