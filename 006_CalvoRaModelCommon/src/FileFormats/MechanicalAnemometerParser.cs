@@ -125,16 +125,18 @@ namespace CalvoRa.Model.Common.FileFormats
                 var allFiles = storage.GetEntries(directoryPath, true).Where(p => !p.IsDirectory).ToArray();
 
                 // guess which file to parse
-                directoryPath = allFiles.FirstOrDefault(p => DirectoryContentDetector.legacyMechanialFileNameRegex.IsMatch(p.Name));
+                var guessedPath = allFiles.FirstOrDefault(p => DirectoryContentDetector.legacyMechanialFileNameRegex.IsMatch(p.Name));
                 // If neither matches, the directory path itself is passed on and OpenRead is
                 // called on it.
-                if (directoryPath.NullReference())
+                if (guessedPath.NullReference())
                 {
                     if (allFiles?.Length == 1 && String.Equals(".csv", Path.GetExtension(allFiles[0].Name), StringComparison.OrdinalIgnoreCase))
                     {
-                        directoryPath = allFiles[0];
+                        guessedPath = allFiles[0];
                     }
                 }
+                if (!guessedPath.NullReference())
+                    directoryPath = guessedPath;
             }
 
             // Always false for this format; kept so that the offset is ignored when the format is
