@@ -46,9 +46,9 @@ namespace CalvoRa.Model.Common.FileFormats
 		/// </summary>
 		protected virtual bool CanParseFormat (int fileMajorVersion, int fileMinorVersion)
 		{
-			// The major version must match exactly. Any minor version equal to or newer than the
-			// parser's is accepted, relying on readers that tolerate added keys.
-			return (fileMajorVersion == MajorVersion) && (fileMinorVersion >= MinorVersion);
+			// The major version must match exactly. Any minor version equal to or older than the
+			// parser's is accepted.
+			return (fileMajorVersion == MajorVersion) && (fileMinorVersion <= MinorVersion);
 		}
 
 		/// <summary>
@@ -126,7 +126,7 @@ namespace CalvoRa.Model.Common.FileFormats
 			TData[] result;
 			// The reader is created so that it leaves the caller's stream open when it is
 			// disposed.
-			using (Unpacker reader = Unpacker.Create (fileStream, true))
+			using (Unpacker reader = Unpacker.Create (fileStream, false))
 			{
 				// The header must be exactly these three keys in this order; any other order or
 				// extra key throws.
