@@ -156,25 +156,27 @@ namespace CalvoRa.Model.Common.FileFormats
         {
             if (collection == null) { return; }
 
+            // Copies the other collection under its own lock first, then locks this one, so no
+            // two locks are held at once.
+            KeyValuePair<ErrorSource, Error[]>[] others;
+            lock (collection.errors)
+            {
+                others = collection.errors.Select(pair => new KeyValuePair<ErrorSource, Error[]>(pair.Key, pair.Value.ToArray())).ToArray();
+            }
+
             lock (this.errors)
             {
-                // Locks this collection first, then the other; two collections merging into each
-                // other at once can deadlock, and merging a collection into itself modifies the
-                // list being enumerated.
-                lock (collection.errors)
+                foreach (var otherPair in others)
                 {
-                    foreach (var otherPair in collection.errors)
+                    if (!this.errors.TryGetValue(otherPair.Key, out var collection1))
                     {
-                        if (!this.errors.TryGetValue(otherPair.Key, out var collection1))
-                        {
-                            collection1 = new List<Error>();
-                            this.errors.Add(otherPair.Key, collection1);
-                        }
-
-                        // The same list instances are not shared; errors are copied, so later
-                        // changes to the source collection do not reach this one.
-                        collection1.AddRange(otherPair.Value);
+                        collection1 = new List<Error>();
+                        this.errors.Add(otherPair.Key, collection1);
                     }
+
+                    // The same list instances are not shared; errors are copied, so later
+                    // changes to the source collection do not reach this one.
+                    collection1.AddRange(otherPair.Value);
                 }
             }
         }
@@ -201,12 +203,15 @@ namespace CalvoRa.Model.Common.FileFormats
 
             // Matching uses ErrorSource equality, so a source differing only in case or folder is
             // removed as well.
+            ErrorSource[] sources;
             lock (collection.errors)
             {
-                foreach (var source in collection.errors.Keys.ToArray())
-                {
-                    this.RemoveSourcesWhere(s => s == source);
-                }
+                sources = collection.errors.Keys.ToArray();
+            }
+
+            foreach (var source in sources)
+            {
+                this.RemoveSourcesWhere(s => s == source);
             }
         }
 
