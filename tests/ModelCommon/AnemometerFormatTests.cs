@@ -64,6 +64,10 @@ namespace CalvoRa.Tests.ModelCommon
 			Assert.All(data, d => Assert.Equal(90, d.DirectionInDegrees));
 			Assert.All(data, d => Assert.Equal(10.61816, d.SpeedInKmh, 3));
 			Assert.Equal(Utc(10, 0, 20), data.Last().Timestamp);
+
+			// 22.5 degrees rounds to the compass point 23, a valid reading like 90.
+			string nne = WriteValtevexLogs("tx20nne", i => i < 10 ? "M 001 0090 0010 S 0090 0010" : "M 001 0023 0010 S 0023 0010");
+			Assert.Equal(23, ParseAnemometer(TX20AnemometerParser.FormatName, nne).Last().DirectionInDegrees);
 		}
 
 		[Fact]

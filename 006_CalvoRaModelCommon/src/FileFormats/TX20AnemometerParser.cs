@@ -228,7 +228,7 @@ namespace CalvoRa.Model.Common.FileFormats
 		/// Only the 16 compass points are valid. i * 22.5 is rounded away from even here, which
 		/// gives 0, 23, 45, 68, 90, and so on.
 		/// </summary>
-		private static readonly HashSet<ushort> validDirections = new HashSet<ushort>(Enumerable.Range(0, 16).Select(i => (ushort)Math.Round(i * 22.5)));
+		private static readonly HashSet<ushort> validDirections = new HashSet<ushort>(Enumerable.Range(0, 16).Select(i => (ushort)Math.Round(i * 22.5, MidpointRounding.AwayFromZero)));
 
 		/// <summary>Fix invalid wind direction readings by repeating the last valid value (instead of an invalid)</summary>
 		private static void FixWindDirectionErrors(List<AnemometerData> list)
