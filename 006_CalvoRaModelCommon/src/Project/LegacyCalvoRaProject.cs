@@ -544,7 +544,7 @@ namespace CalvoRa.Model.Common.Project
             {
                 ThrowIfDisposed();
 
-                if (value <= TimeSpan.Zero)
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero)
                     throw new ArgumentOutOfRangeException().Store(nameof(value), value).StoreFileLine();
 
                 // Values are truncated to whole milliseconds, matching the saved precision, so a
@@ -568,11 +568,11 @@ namespace CalvoRa.Model.Common.Project
             {
                 ThrowIfDisposed();
 
-                if (value <= TimeSpan.Zero)
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero)
                     throw new ArgumentOutOfRangeException().Store(nameof(value), value).StoreFileLine();
 
-                // The same millisecond truncation applies here. A positive value under 1 ms passes
-                // the check above but truncates to zero.
+                // The same millisecond truncation applies here. A positive value under 1 ms
+                // truncates to zero and is rejected by the check above.
                 value = ISO8601Converter.MillisecondsPrecision.Truncate(value);
 
                 if (maxMergeError != value)

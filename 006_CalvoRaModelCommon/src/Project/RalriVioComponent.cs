@@ -256,7 +256,7 @@ namespace CalvoRa.Model.Common.Project
             get => this.statisticalWindowLength;
             set
             {
-                if (value <= TimeSpan.Zero)
+                if (InclinometerComponent.DiscardPrecision(value, 10000) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException();
                 }
@@ -277,7 +277,7 @@ namespace CalvoRa.Model.Common.Project
             get => this.maxMergeError;
             set
             {
-                if (value <= TimeSpan.Zero)
+                if (InclinometerComponent.DiscardPrecision(value, 10000) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException();
                 }

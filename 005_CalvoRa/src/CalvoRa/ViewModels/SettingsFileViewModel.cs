@@ -383,7 +383,7 @@ namespace CalvoRa.ViewModels
 
                 // Zero and negative lengths are rejected, and the same rule applies when a value
                 // is loaded from the file.
-                if (value <= TimeSpan.Zero)
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException(nameof(value)).Store("value", value);
                 }
@@ -409,7 +409,7 @@ namespace CalvoRa.ViewModels
             {
                 ThrowIfDisposed();
 
-                if (value <= TimeSpan.Zero)
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException(nameof(value)).Store("value", value);
                 }

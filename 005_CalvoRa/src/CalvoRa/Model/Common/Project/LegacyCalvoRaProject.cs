@@ -623,9 +623,9 @@ namespace CalvoRa.Model.Common.Project
             get { ThrowIfDisposed(); return windowLength; }
             set {
                 ThrowIfDisposed();
-                // Zero and negative windows are rejected before truncation. A positive value below
-                // one millisecond still truncates to zero.
-                if (value <= TimeSpan.Zero) {
+                // Zero and negative windows are rejected after truncation, so a positive value below
+                // one millisecond, which truncates to zero, is rejected too.
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero) {
                     throw new ArgumentOutOfRangeException().Store(nameof(value), value);
                 }
                 // Millisecond truncation matches the stored precision. For example, 5 min plus 0.4
@@ -644,11 +644,11 @@ namespace CalvoRa.Model.Common.Project
             get { ThrowIfDisposed(); return maxMergeError; }
             set {
                 ThrowIfDisposed();
-                if (value <= TimeSpan.Zero) {
+                if (ISO8601Converter.MillisecondsPrecision.Truncate(value) <= TimeSpan.Zero) {
                     throw new ArgumentOutOfRangeException().Store(nameof(value), value);
                 }
                 // Same rule as the window length. A positive value under 1 ms truncates to zero
-                // after the check.
+                // and is rejected by the check.
                 value = ISO8601Converter.MillisecondsPrecision.Truncate(value);
                 if (maxMergeError != value) {
                     maxMergeError = value;
