@@ -64,6 +64,9 @@ namespace CalvoRa.Tests.Project
 			r.ReferenceWindSpeedInKmh = 100;
 			r.StatisticalWindowLength = TimeSpan.FromMinutes(10);
 			r.MaxMergeError = TimeSpan.FromMilliseconds(500);
+			// Under one millisecond is saved as zero, which no project could load again.
+			Assert.Throws<ArgumentOutOfRangeException>(() => r.MaxMergeError = TimeSpan.FromTicks(5000));
+			Assert.Throws<ArgumentOutOfRangeException>(() => r.StatisticalWindowLength = TimeSpan.FromTicks(5000));
 			r.SelectedTimeRangeMin = Utc(10, 0, 1);
 			r.SelectedTimeRangeMax = Utc(10, 0, 8);
 			r.IsOutOfLeaf = true;
@@ -89,6 +92,7 @@ namespace CalvoRa.Tests.Project
 
 			var opened = RalriVioProject.LoadFrom(fdr, Path.Combine(Root, "x2"));
 			var o = opened.RalriVio;
+			Assert.Equal(project.CreationDate.AddTicks(-(project.CreationDate.Ticks % TimeSpan.TicksPerSecond)), opened.CreationDate);
 			Assert.True(o.IsRalriVio);
 			Assert.Equal("Park 7", o.TreeLocation);
 			Assert.Equal(1, o.TreeSpeciesId);

@@ -198,6 +198,13 @@ namespace CalvoRa.Model.Common.Project
                 throw new FormatException($"Unknown project format version! ({version})");
             }
 
+            // Keep the stored creation date; files without one keep the current time
+            DateTime? storedCreationDate = (DateTime?)json["creationDate"];
+            if (storedCreationDate.HasValue)
+            {
+                this.CreationDate = storedCreationDate.Value.ToUniversalTime();
+            }
+
             // Load all components that are inside project.json
             JArray projectComponentsJsonArray = (JArray)json["components"];
 

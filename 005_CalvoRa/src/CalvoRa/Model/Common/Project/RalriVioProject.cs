@@ -152,6 +152,10 @@ namespace CalvoRa.Model.Common.Project
       int format = (int) projectJson["ProjectVersion"];
       if (format != 2)
         throw new FormatException($"Unknown project format version! ({format})");
+      // The stored creation date is kept; a file without one keeps the current time.
+      var creationDate = (DateTime?) projectJson["creationDate"];
+      if (creationDate.HasValue)
+        CreationDate = creationDate.Value.ToUniversalTime();
       var componentsJson = (JArray) projectJson["components"];
       foreach (var component in components)
       {
