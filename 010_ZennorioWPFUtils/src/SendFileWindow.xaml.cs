@@ -90,6 +90,7 @@ namespace Zennorio.WPF.Utils
                     catch (Exception e4)
                     {
                         ZennorioUtils.RaiseSilentErrorLog("Unhandled exception caught while sending file! (work)", e4);
+                        sendWindow.cts.Cancel();
                     }
                 });
 
@@ -209,6 +210,7 @@ namespace Zennorio.WPF.Utils
         private void Window_Closed(object sender, EventArgs e)
         {
             isWindowClosed = true;
+            cts.Cancel();
         }
     }
 }
