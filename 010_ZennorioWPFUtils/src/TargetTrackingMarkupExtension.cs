@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
@@ -24,6 +25,8 @@ namespace Zennorio.WPF.Utils
 
         private WeakReference<object> targetObject;
         private WeakReference<object> targetProperty;
+        private readonly List<Tuple<WeakReference<object>, WeakReference<object>>> targets =
+            new List<Tuple<WeakReference<object>, WeakReference<object>>>();
 
         protected abstract object ProvideInitialValue(IServiceProvider serviceProvider);
 
@@ -48,6 +51,11 @@ namespace Zennorio.WPF.Utils
                 ||
                 service.TargetProperty is PropertyInfo;
 
+            if (supported)
+            {
+                targets.Add(Tuple.Create(targetObject, targetProperty));
+            }
+
             // Returning this for unsupported targets, such as templates or shared setters, lets
             // WPF evaluate the extension again per real target.
             return supported
@@ -69,34 +77,42 @@ namespace Zennorio.WPF.Utils
                 return;
             }
 
-            if (targetObject == null && targetProperty == null)
+            if (targets.Count == 0)
             {
                 return;
             }
 
-            // Once either target is collected, the extension marks itself dead exactly once, and
-            // later updates do nothing.
-            if (!targetObject.TryGetTarget(out object p) || !targetProperty.TryGetTarget(out object p2))
+            // Targets whose object or property was collected are dropped. Once none remain, the
+            // extension marks itself dead exactly once, and later updates do nothing.
+            for (int i = targets.Count - 1; i >= 0; i--)
             {
-                MarkTargetDead();
-                OnTargetDead();
-                return;
-            }
-
-            if (p is DependencyObject o && p2 is DependencyProperty prop)
-            {
-                o.SetValue(prop, newValue);
-            }
-            else
-            {
-                if (p2 is PropertyInfo info)
+                if (!targets[i].Item1.TryGetTarget(out object p) || !targets[i].Item2.TryGetTarget(out object p2))
                 {
-                    info.SetValue(p, newValue);
+                    targets.RemoveAt(i);
+                    continue;
+                }
+
+                if (p is DependencyObject o && p2 is DependencyProperty prop)
+                {
+                    o.SetValue(prop, newValue);
                 }
                 else
                 {
-                    WpfUtils.RaiseUnhandledException(new Exception("Target could not be updated!"));
+                    if (p2 is PropertyInfo info)
+                    {
+                        info.SetValue(p, newValue);
+                    }
+                    else
+                    {
+                        WpfUtils.RaiseUnhandledException(new Exception("Target could not be updated!"));
+                    }
                 }
+            }
+
+            if (targets.Count == 0)
+            {
+                MarkTargetDead();
+                OnTargetDead();
             }
         }
     }

@@ -97,8 +97,13 @@ namespace Zennorio.WPF.Utils
 
         protected override object ProvideInitialValue(IServiceProvider serviceProvider)
         {
-            AddStrongRef();
-            RegisterLanguageChangedHandler();
+            // A template or style provides values for several targets through one instance,
+            // which is kept and registered once.
+            if (!afterInitialValueProvided)
+            {
+                AddStrongRef();
+                RegisterLanguageChangedHandler();
+            }
             afterInitialValueProvided = true;
             return GetCurrentTranslation();
         }
