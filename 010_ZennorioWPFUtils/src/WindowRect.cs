@@ -238,9 +238,9 @@ namespace Zennorio.WPF.Utils
             }
             else
             {
-                // A null location centres the window on the primary screen. The current actual
-                // size is used when the saved size is zero or negative.
-                var fallback = ClampToScreen(null, IsValidSize ? Size : GetSize(form), Screen.PrimaryScreen);
+                // A null location centres the window on the primary screen. The window's current
+                // Width/Height is used when the saved size is zero or negative.
+                var fallback = ClampToScreen(null, IsValidSize ? Size : new Size(form.Width, form.Height), Screen.PrimaryScreen);
                 SetBounds(form, fallback);
                 form.WindowState = WindowState.Normal;
             }
