@@ -12,7 +12,7 @@ namespace CalvoRa.Tests.ModelServer
 	/// <summary>
 	/// Evaluation through Algorithm.CalculateFrom with made data: per statistical window one calm
 	/// sample (7 km/h, tilt and strain 0) at its start and one peak sample at its middle, plus a
-	/// 2 km/h sample (below 2 Pa) that never pairs. Expected values follow GAPS §7.5.
+	/// 2 km/h sample (below 2 Pa) that never pairs. Expected values follow the formulas of the evaluation pipeline.
 	/// </summary>
 	public class AlgorithmTests : IDisposable
 	{
