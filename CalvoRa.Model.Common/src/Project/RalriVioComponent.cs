@@ -256,14 +256,14 @@ namespace CalvoRa.Model.Common.Project
             get => this.statisticalWindowLength;
             set
             {
-                if (InclinometerComponent.DiscardPrecision(value, 10000) <= TimeSpan.Zero)
+                if (InclinometerComponent.DiscardPrecision(value, TimeSpan.TicksPerMillisecond) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException();
                 }
-                // Rounds the span with a factor of 10000 before comparing, so values differing
+                // Rounds the span down to whole milliseconds before comparing, so values differing
                 // only below that precision do not mark a change and stay consistent with the
                 // millisecond save format.
-                value = InclinometerComponent.DiscardPrecision(value, 10000);
+                value = InclinometerComponent.DiscardPrecision(value, TimeSpan.TicksPerMillisecond);
                 if (this.statisticalWindowLength != value)
                 {
                     this.statisticalWindowLength = value;
@@ -277,11 +277,11 @@ namespace CalvoRa.Model.Common.Project
             get => this.maxMergeError;
             set
             {
-                if (InclinometerComponent.DiscardPrecision(value, 10000) <= TimeSpan.Zero)
+                if (InclinometerComponent.DiscardPrecision(value, TimeSpan.TicksPerMillisecond) <= TimeSpan.Zero)
                 {
                     throw new ArgumentOutOfRangeException();
                 }
-                value = InclinometerComponent.DiscardPrecision(value, 10000);
+                value = InclinometerComponent.DiscardPrecision(value, TimeSpan.TicksPerMillisecond);
                 if (this.maxMergeError != value)
                 {
                     this.maxMergeError = value;

@@ -610,7 +610,7 @@ namespace Zennorio.DDAR.DataTypes
                             int.Parse(message[0].Substring(2, 2), CultureInfo.InvariantCulture),
                             0,
                             TimeSpan.Zero
-                        ).AddTicks((long)(double.Parse(message[0].Substring(4), CultureInfo.InvariantCulture) * 10000000.0));
+                        ).AddTicks((long)(double.Parse(message[0].Substring(4), CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond));
                     }
 
                     // active message
