@@ -168,15 +168,15 @@ namespace CalvoRa.Model.Common.FileFormats
             {
                 foreach (var otherPair in others)
                 {
-                    if (!this.errors.TryGetValue(otherPair.Key, out var collection1))
+                    if (!this.errors.TryGetValue(otherPair.Key, out var sourceErrors))
                     {
-                        collection1 = new List<Error>();
-                        this.errors.Add(otherPair.Key, collection1);
+                        sourceErrors = new List<Error>();
+                        this.errors.Add(otherPair.Key, sourceErrors);
                     }
 
                     // The same list instances are not shared; errors are copied, so later
                     // changes to the source collection do not reach this one.
-                    collection1.AddRange(otherPair.Value);
+                    sourceErrors.AddRange(otherPair.Value);
                 }
             }
         }

@@ -414,10 +414,10 @@ namespace Zennorio.Updater2.WPF
 			{
 				DownloadJsonInBackground(url);
 
-				Stopwatch timeoutThing = Stopwatch.StartNew();
+				Stopwatch timeoutWatch = Stopwatch.StartNew();
 				while (true)
 				{
-					if (timeoutThing.Elapsed > DefaultTimeout)
+					if (timeoutWatch.Elapsed > DefaultTimeout)
 					{
 						throw new TimeoutException("Timeout while downloading json.");
 					}
