@@ -23,8 +23,6 @@ namespace Zennorio.WPF.Utils
             
         }
 
-        private WeakReference<object> targetObject;
-        private WeakReference<object> targetProperty;
         private readonly List<Tuple<WeakReference<object>, WeakReference<object>>> targets =
             new List<Tuple<WeakReference<object>, WeakReference<object>>>();
 
@@ -41,8 +39,8 @@ namespace Zennorio.WPF.Utils
                 return null;
             }
 
-            targetObject = new WeakReference<object>(service.TargetObject);
-            targetProperty = new WeakReference<object>(service.TargetProperty);
+            var targetObject = new WeakReference<object>(service.TargetObject);
+            var targetProperty = new WeakReference<object>(service.TargetProperty);
 
             bool supported =
                 (service.TargetObject is DependencyObject &&
