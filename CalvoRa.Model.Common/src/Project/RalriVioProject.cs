@@ -199,10 +199,10 @@ namespace CalvoRa.Model.Common.Project
             }
 
             // Keep the stored creation date; files without one keep the current time
-            DateTime? storedCreationDate = (DateTime?)json["creationDate"];
-            if (storedCreationDate.HasValue)
+            string storedCreationDate = (string)json["creationDate"];
+            if (storedCreationDate != null)
             {
-                this.CreationDate = storedCreationDate.Value.ToUniversalTime();
+                this.CreationDate = ProjectArchive.ParseUtcDateTimeSecondsString(storedCreationDate);
             }
 
             // Load all components that are inside project.json
