@@ -33,12 +33,6 @@ namespace Zennorio.Updater2.WPF.View
 			this.UpdateFormSize();
 		}
 
-		/// <summary>
-		/// Picks the last active window; returns null when no application window has focus, and
-		/// callers then skip resizing.
-		/// </summary>
-		internal static Window GetCurrentWindow() => Application.Current.Windows.OfType<Window>().LastOrDefault(x => x.IsActive);
-
 		private void UpdateFormSize()
 		{
 			// A null document or block list counts as no changelog, giving the smaller size.

@@ -22,10 +22,6 @@ namespace Zennorio.Updater2.WPF.View
             // window holding this view to resize.
             this.UpdateFormSize();
         }
-        internal static Window GetCurrentWindow()
-        {
-            return Application.Current.Windows.OfType<Window>().LastOrDefault(x => x.IsActive);
-        }
 
         /// <summary>
         /// Window sizes are in WPF device-independent units.
