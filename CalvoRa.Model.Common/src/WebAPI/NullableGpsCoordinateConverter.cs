@@ -102,8 +102,7 @@ namespace CalvoRa.Model.Common.WebAPI
               throw new FormatException("Json property expected!").StoreFileLine();
 
 
-            // Any other property name leads to a throw on the next pass, because its value token
-            // is not a property name.
+            // Any other property is skipped along with its value.
             string propertyName = (string)reader.Value;
 
             if (string.Equals(propertyName, LatitudePropertyName, StringComparison.Ordinal))
@@ -115,6 +114,10 @@ namespace CalvoRa.Model.Common.WebAPI
             else if (string.Equals(propertyName, LongitudePropertyName, StringComparison.Ordinal))
             {
               longitude = reader.ReadAsDouble();
+            }
+            else
+            {
+              reader.Skip();
             }
           }
 

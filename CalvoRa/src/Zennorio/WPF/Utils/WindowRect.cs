@@ -166,9 +166,9 @@ namespace Zennorio.WPF.Utils
             {   ApplyTo(form);
                 return;
             }
-            // Before loading, ActualWidth and ActualHeight may still be 0; an invalid saved size
-            // then leads to a zero size centered on the primary screen.
-            Rect bounds = ClampToScreen(null, IsValidSize ? Size : GetSize(form), WpfScreenHelper.Screen.PrimaryScreen);
+            // Before loading, ActualWidth and ActualHeight may still be 0, so an invalid saved size
+            // gives way to the window's own Width/Height, centered on the primary screen.
+            Rect bounds = ClampToScreen(null, IsValidSize ? Size : new Size(form.Width, form.Height), WpfScreenHelper.Screen.PrimaryScreen);
             SetBounds(form, bounds);
             form.WindowState = WindowState.Normal;
         }
