@@ -7,6 +7,7 @@ using static CalvoRa.Model.Common.FileFormats.DirectoryContentDetector;
 
 namespace CalvoRa.Tests.ModelCommon
 {
+	[Collection(ModelTestFolder.SharedElastometerParsers)]
 	public class InclinometerFormatTests : ModelTestFolder
 	{
 		[Fact]

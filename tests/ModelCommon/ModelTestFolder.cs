@@ -10,6 +10,9 @@ namespace CalvoRa.Tests.ModelCommon
 	/// <summary>A fresh temp folder per test class instance, with small helpers to write input files and run parsers.</summary>
 	public abstract class ModelTestFolder : IDisposable
 	{
+		/// <summary>ParserFactory hands out one elastometer parser per format; tests that set its C1/C2 run in this collection, one at a time.</summary>
+		public const string SharedElastometerParsers = "Shared elastometer parsers";
+
 		protected readonly string Root = Path.Combine(Path.GetTempPath(), "calvora_model_" + Guid.NewGuid().ToString("N"));
 
 		protected ModelTestFolder() => Directory.CreateDirectory(Root);

@@ -14,6 +14,7 @@ namespace CalvoRa.Tests.ModelServer
 	/// sample (7 km/h, tilt and strain 0) at its start and one peak sample at its middle, plus a
 	/// 2 km/h sample (below 2 Pa) that never pairs. Expected values follow the formulas of the evaluation pipeline.
 	/// </summary>
+	[Collection(CalvoRa.Tests.ModelCommon.ModelTestFolder.SharedElastometerParsers)]
 	public class AlgorithmTests : IDisposable
 	{
 		private static readonly DateTime T0 = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);

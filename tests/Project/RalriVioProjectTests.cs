@@ -12,6 +12,7 @@ using Xunit;
 
 namespace CalvoRa.Tests.Project
 {
+	[Collection(ModelTestFolder.SharedElastometerParsers)]
 	public class RalriVioProjectTests : ModelTestFolder
 	{
 		private static readonly string MechanicalFormat = MechanicalAnemometerParser.FormatName;
