@@ -945,8 +945,10 @@ namespace Zennorio.Core
 
 			public void MarkAllAsUnchanged()
 			{
+				// A component that cannot save was skipped by SaveTo, so it keeps its changes.
 				foreach (ProjectComponentBase c in components)
-					c.HasChanged = false;
+					if (c.CanSave)
+						c.HasChanged = false;
 			}
 
 			internal DateTime CreationDate { get; set; }

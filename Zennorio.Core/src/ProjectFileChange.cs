@@ -137,9 +137,10 @@ namespace Zennorio.Core
         if (destinationZipDirPath != null && !ZipPath.IsDirectoryPath(destinationZipDirPath))
           throw new ArgumentException($"Invalid .ZIP directory path: \"{destinationZipDirPath}\"!");
 
-        // Only files are kept. With recursion, only Name is used for the destination, so files
-        // with the same name in different subdirectories map to the same zip path.
-        var sourcePaths = platformStorage.GetEntries(sourceDirectoryPath, topDirectoryOnly).Where(e => e.IsFile).ToArray();
+        // Only files are kept here. With recursion, each subdirectory is copied below its own
+        // name, so files with the same name in different subdirectories keep apart.
+        var entries = platformStorage.GetEntries(sourceDirectoryPath, topDirectoryOnly: true);
+        var sourcePaths = entries.Where(e => e.IsFile).ToArray();
         var result = new CopyFile[sourcePaths.Length];
         for (int i = 0; i < sourcePaths.Length; ++i)
         {
@@ -151,7 +152,10 @@ namespace Zennorio.Core
           // If one constructor throws, the CopyFiles already created here are not disposed.
           result[i] = new CopyFile(platformStorage, sourcePaths[i], destinationZipPath, overwrite);
         }
-        return result;
+        if (topDirectoryOnly)
+          return result;
+        return result.Concat(entries.Where(e => e.IsDirectory).SelectMany(d => FromDirectory(platformStorage, d, false,
+          destinationZipDirPath == null ? d.Name + "/" : ZipPath.Combine(destinationZipDirPath, d.Name + "/"), overwrite))).ToArray();
       }
 
       public void Dispose()

@@ -11,12 +11,14 @@ namespace CalvoRa.Tests.Core
 	{
 		private sealed class NoteComponent : ProjectComponentBase
 		{
-			public NoteComponent() : base("Note", "notes") { }
+			public NoteComponent(string name = "notes") : base("Note", name) { }
+			public bool Saveable = true;
 			public string Text;
 			public int LoadedVersion = -1;
 			public void SetText(string text) { Text = text; MarkAsChanged(); }
 			public DataFilesCollection Files => DataFiles;
-			public override bool CanSave => true;
+			public override bool CanSave => Saveable;
+			protected override bool IsRequiredComponent => Saveable;
 			protected override void OnReset() => Text = null;
 			protected override void OnLoading(int version, JObject json) { LoadedVersion = version; Text = (string)json["text"]; }
 			protected override void OnSaving(out int version, out JObject json) { version = 3; json = new JObject(new JProperty("text", Text)); }
@@ -38,16 +40,30 @@ namespace CalvoRa.Tests.Core
 			var tmpDir = storage.RootDirectory.Combine("tmp", true);
 
 			var note = new NoteComponent();
+			var draft = new NoteComponent("draft") { Saveable = false };
 			using (var project = new ProjectArchive(SharpZipLibFactory.Default, storage, tmpDir))
 			{
 				project.Components.Add(note);
+				project.Components.Add(draft);
 				note.SetText("oak, leaning");
+				draft.SetText("not saved yet");
+				// Files with the same name in two subdirectories keep their own paths.
+				var trees = storage.RootDirectory.Combine("trees", true);
+				foreach (var tree in new[] { "oak", "elm" })
+				{
+					storage.CreateDirectory(trees.Combine(tree, true));
+					using (var s = storage.OpenWrite(trees.Combine(tree, true).Combine("data.txt")))
+						s.Write(Encoding.UTF8.GetBytes(tree), 0, 3);
+				}
+				note.Files.PrepareAddDirectoryFiles(storage, trees, false, "trees/");
 				note.Files.PrepareAddFile(new MemoryStream(Encoding.UTF8.GetBytes("raw")), "raw/data.txt");
 				Assert.True(project.Components.HaveChanged);
 				project.File.Storage = storage;
 				project.File.Path = projectPath;
 				project.File.Save();
-				Assert.False(project.Components.HaveChanged);
+				Assert.False(note.HasChanged);
+				// An optional component that cannot save keeps its changes.
+				Assert.True(draft.HasChanged);
 			}
 
 			var loaded = new NoteComponent();
@@ -61,6 +77,8 @@ namespace CalvoRa.Tests.Core
 				Assert.Equal("oak, leaning", loaded.Text);
 				Assert.Equal(3, loaded.LoadedVersion);
 				Assert.Equal("raw", ReadText(loaded, "raw/data.txt"));
+				Assert.Equal("oak", ReadText(loaded, "trees/oak/data.txt"));
+				Assert.Equal("elm", ReadText(loaded, "trees/elm/data.txt"));
 				var info = Assert.Single(project.Components.GetComponentInfos(true, false));
 				Assert.Equal("notes", info.ComponentName);
 				Assert.Equal("oak, leaning", (string)project.Archive.ParseJsonFile(info.ComponentName + "/Note.json")["text"]);

@@ -667,9 +667,13 @@ namespace Zennorio.Core
 
             public void MarkAllAsUnchanged()
             {
+                // A component that cannot save was skipped by SaveTo, so it keeps its changes.
                 foreach (var c in components)
                 {
-                    c.HasChanged = false;
+                    if (c.CanSave)
+                    {
+                        c.HasChanged = false;
+                    }
                 }
             }
         }

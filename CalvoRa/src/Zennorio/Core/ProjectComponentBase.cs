@@ -890,7 +890,7 @@ namespace Zennorio.Core
 
             /// <summary>
             /// Only file entries are taken; with a null destination, each entry's Name alone
-            /// becomes its ZIP path.
+            /// becomes its ZIP path. With recursion, each subdirectory is copied below its own name.
             /// </summary>
             public static CopyFile[] FromDirectory(IPlatformStorage platformStorage, IStoragePath sourceDirectoryPath, bool topDirectoryOnly, string destinationZipDirPath, bool overwrite = true)
             {
@@ -911,7 +911,8 @@ namespace Zennorio.Core
                     throw new ArgumentException("Invalid .ZIP directory path: \"" + destinationZipDirPath + "\"!");
                 }
 
-                var entries = platformStorage.GetEntries(sourceDirectoryPath, topDirectoryOnly).Where(e => e.IsFile).ToArray();
+                var allEntries = platformStorage.GetEntries(sourceDirectoryPath, topDirectoryOnly: true);
+                var entries = allEntries.Where(e => e.IsFile).ToArray();
                 var fileChanges = new CopyFile[entries.Length];
 
                 for (int i = 0; i < entries.Length; ++i)
@@ -921,7 +922,12 @@ namespace Zennorio.Core
                     fileChanges[i] = new CopyFile(platformStorage, entries[i], destZipFilePath, overwrite);
                 }
 
-                return fileChanges;
+                if (topDirectoryOnly)
+                {
+                    return fileChanges;
+                }
+                return fileChanges.Concat(allEntries.Where(e => e.IsDirectory).SelectMany(d => FromDirectory(platformStorage, d, false,
+                    destinationZipDirPath == null ? d.Name + "/" : ZipPath.Combine(destinationZipDirPath, d.Name + "/"), overwrite))).ToArray();
             }
 
             /// <summary>
