@@ -30,9 +30,10 @@ namespace CalvoRa.Tests.Core
 		private sealed class FakePort : ITextSerialPortReader
 		{
 			public static readonly ConcurrentDictionary<string, ConcurrentQueue<string>> Input = new ConcurrentDictionary<string, ConcurrentQueue<string>>();
+			public static int OpenPorts;
 			public bool IsOpen { get; private set; }
 			public string PortName { get; private set; }
-			public void Open(SerialPortParameters parameters) { PortName = parameters.PortName; IsOpen = true; }
+			public void Open(SerialPortParameters parameters) { PortName = parameters.PortName; IsOpen = true; Interlocked.Increment(ref OpenPorts); }
 			public int Read(char[] buffer, int startIndex, int count)
 			{
 				if (Input.TryGetValue(PortName, out var q) && q.TryDequeue(out var text))
@@ -43,7 +44,7 @@ namespace CalvoRa.Tests.Core
 				Thread.Sleep(20);
 				throw new TimeoutException();
 			}
-			public void Dispose() => IsOpen = false;
+			public void Dispose() { if (IsOpen) Interlocked.Decrement(ref OpenPorts); IsOpen = false; }
 		}
 
 		private static void WaitFor(Func<bool> condition)
@@ -116,6 +117,21 @@ namespace CalvoRa.Tests.Core
 			multi.BeginClose(CloseReason.Finished, true, true);
 			WaitFor(() => multi.Status == SerialPortStatus.Closed);
 			Assert.Null(multi.Parser);
+
+			// A blank port name stops the search: the port already open is released, and a later
+			// open starts it again and closes.
+			var names = new[] { "COM3" };
+			var failing = new MultiPortTextListener<FakePort>(ui, () => names);
+			failing.BeginOpen(() => new EchoParser(ui));
+			WaitFor(() => FakePort.OpenPorts == 1);
+			names = new[] { "COM3", " " };
+			WaitFor(() => failing.Status == SerialPortStatus.Closed);
+			Assert.Equal(0, FakePort.OpenPorts);
+			names = new[] { "COM3" };
+			failing.BeginOpen(() => new EchoParser(ui));
+			WaitFor(() => FakePort.OpenPorts == 1);
+			failing.BeginClose(CloseReason.Finished, true, true);
+			WaitFor(() => failing.Status == SerialPortStatus.Closed);
 		}
 	}
 }

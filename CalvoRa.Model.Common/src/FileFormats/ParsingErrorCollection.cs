@@ -140,11 +140,6 @@ namespace CalvoRa.Model.Common.FileFormats
             }
         }
 
-        /// <summary>
-        /// Because of the Conditional attribute, calls to this overload are removed in builds
-        /// without DEBUG, so release builds record no errors through it.
-        /// </summary>
-        [Conditional("DEBUG")]
         public void Add(string formatName, string fileName, int lineNumber, string line)
         {
             ErrorSource source = new ErrorSource(formatName, fileName);

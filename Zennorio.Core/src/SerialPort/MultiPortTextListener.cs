@@ -232,6 +232,9 @@ namespace Zennorio.Core.SerialPort
                                 // The parser's default settings are used with only the port name
                                 // replaced.
                                 newListener.BeginOpen(newParser.DefaultParameters.WithPortName(portName), newParser);
+                                // Counted only once the listener is opening, because only then does
+                                // it later report Closed. A listener whose setup threw is not counted.
+                                Interlocked.Increment(ref this.notClosedCounter);
                             }
 
                     // pause
@@ -252,9 +255,9 @@ namespace Zennorio.Core.SerialPort
                         disposeSerialPort: this.disposeSerialPort || !shared,
                         disposeParser: this.disposeParser || !shared);
                 }
-                // notClosedCounter rises once per created listener and falls when that listener
-                // reports Closed. Polling every 100 ms blocks this worker thread until every port
-                // has finished closing.
+                // notClosedCounter rises once per listener that began opening and falls when that
+                // listener reports Closed. Polling every 100 ms blocks this worker thread until
+                // every port has finished closing.
                 while (Interlocked.CompareExchange(ref this.notClosedCounter, 0, 0) > 0)
                     Task.Delay(100).GetAwaiter().GetResult();
                 this.listeners.Clear();
@@ -281,6 +284,15 @@ namespace Zennorio.Core.SerialPort
                 this.LastError = "Unexpected error!\n\n" + ex.ToString();
                 this.Status = SerialPortStatus.SerialError;
                 this.Status = SerialPortStatus.Closing;
+                // Listeners already started are closed and forgotten, so their ports are released
+                // and a later open starts them again.
+                foreach (SinglePortListener singlePortListener in this.listeners.CreateSnapshot())
+                    singlePortListener.Listener.BeginClose(CloseReason.SerialError, disposeSerialPort: true, disposeParser: true);
+                while (Interlocked.CompareExchange(ref this.notClosedCounter, 0, 0) > 0)
+                    Task.Delay(100).GetAwaiter().GetResult();
+                this.listeners.Clear();
+                this.SerialPort = null;
+                this.Parser = null;
                 this.Status = SerialPortStatus.Closed;
             }
         }
@@ -295,9 +307,6 @@ namespace Zennorio.Core.SerialPort
             SerialPortTextListener<TSerialPort> result = new SerialPortTextListener<TSerialPort>(this.uiHandler, this.DataReceived);
             result.PropertyChanged += this.OnListenerPropertyChanged;
             result.DataReceived.Subscribe(OnDataReceived);
-            // Counting happens when the listener is created, before it opens. Every listener that
-            // later reports Closed is balanced, even one that failed to open.
-            Interlocked.Increment(ref this.notClosedCounter);
             return result;
         }
 

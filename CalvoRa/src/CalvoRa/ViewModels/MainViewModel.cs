@@ -645,16 +645,18 @@ namespace CalvoRa.ViewModels
         {
             this.ThrowIfDisposed();
             // Returns true when the caller may go on (nothing to save, saved, or discarded) and
-            // false only on cancel. No prompt appears when the project cannot be saved.
+            // false on cancel or when the changes were not saved. No prompt appears when the
+            // project cannot be saved.
             if (this.CurrentProjectViewModel?.Project?.HasChanged == true && this.CanClickSaveOrSaveAs())
             {
                 bool? result = await MessageBoxFactory.ShowSaveChangedProjectQuestionAsync();
 
                 if (result == true)
                 {
-                    // Falls through to return true, even if the save failed, because
-                    // OnSaveClickedAsync queues its exceptions instead of throwing them.
+                    // OnSaveClickedAsync queues its exceptions instead of throwing them, so a
+                    // failed or cancelled save shows as changes still pending.
                     await this.OnSaveClickedAsync(closing);
+                    return !this.CurrentProjectViewModel.Project.HasChanged;
                 }
                 else if (result == false)
                 {

@@ -94,14 +94,15 @@ namespace CalvoRa.Views
             parentVM = FindParentVM();
             SetWpfEvents(register: true);
 
-            OnSizeChanged();
-
             PresentationSource displaySource = PresentationSource.FromVisual(this);
             if (displaySource != null)
             {
                 // Read after loading because the presentation source exists only then.
                 displayScalingX = displaySource.CompositionTarget.TransformToDevice.M11;
             }
+
+            // The working-area width divides by the scale, so it is computed after the scale is read.
+            OnSizeChanged();
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)

@@ -95,13 +95,15 @@ namespace CalvoRa.Views
 			// reload.
 			parentVM = FindParentVM();
 			SetWpfEvents(true);
-			OnSizeChanged();
 
 			{
 				var ps = PresentationSource.FromVisual(this);
 				if (ps != null)
 					displayScalingX = ps.CompositionTarget.TransformToDevice.M11;
 			}
+
+			// The working-area width divides by the scale, so it is computed after the scale is read.
+			OnSizeChanged();
 		}
 
 		private void UserControl_Unloaded(object sender, RoutedEventArgs e)
